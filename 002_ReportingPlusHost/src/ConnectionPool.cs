@@ -1,0 +1,49 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using System.Xml;
+
+namespace ReportingPlusHost
+{
+	internal class ConnectionPool
+	{
+		private const string XML_CONNECTION = "Connection";
+
+		internal List<ConnectionConfig> Pool = new List<ConnectionConfig>();
+
+		internal ConnectionPool(string connectionPool)
+		{
+			if(File.Exists(connectionPool))
+			{
+				try
+				{
+					var xml = new XmlTextReader(new StreamReader(connectionPool, Encoding.UTF8));
+
+					while(xml.Read())
+					{
+						if(xml.NodeType == XmlNodeType.Element && xml.Name == XML_CONNECTION)
+						{
+							var config = new ConnectionConfig();
+							config.ReadConnection(xml);
+							Pool.Add(config);
+						}
+					}
+
+					xml.Close();
+				}
+				catch
+				{
+				}
+			}
+		}
+
+		internal ConnectionConfig Get(string key)
+		{
+			foreach(ConnectionConfig connection in Pool)
+				if(connection.Key == key)
+					return connection;
+
+			return null;
+		}
+	}
+}
