@@ -225,7 +225,7 @@ namespace ReportingPlus
             try
             {
                 byte[] request = GetVendorRequest(license.VendorId);
-                LicenseEngine lic = new LicenseEngine();
+                LicenseEngine.LicenseEngine lic = new LicenseEngine.LicenseEngine();
                 lic.Url = "https://licensing.example/LicenseEngine.asmx";
                 lic.Credentials = CredentialCache.DefaultCredentials;
                 lic.Proxy = WebRequest.GetSystemWebProxy();

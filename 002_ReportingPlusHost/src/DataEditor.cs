@@ -101,7 +101,7 @@ namespace ReportingPlusHost
             parameter = param;
             // Text and pick-list values are left aligned; numbers and dates typed by hand are
             // right aligned.
-            TextAlign = parameter.DataType == ColumnBase.ExternalTypeEnum.String || parameter.Dimension != null ? HorizontalAlignment.Left : HorizontalAlignment.Right;
+            TextAlign = parameter.DataType == (int)ColumnBase.ExternalTypeEnum.String || parameter.Dimension != null ? HorizontalAlignment.Left : HorizontalAlignment.Right;
             this.BorderStyle = BorderStyle.None;
             this.Font = new Font("Segoe UI Semibold", 13, FontStyle.Regular, GraphicsUnit.Pixel);
             this.Text = param.ToString();

@@ -979,14 +979,14 @@ namespace ReportingPlusHost
                     {
                         var param = solution.Value;
                         param.SetConfig(config);
-                        param.IsChanged = (int)ParameterConfig.ChangeType.AddedNew;
+                        param.IsChanged = ParameterFlag.NEW;
                         config.Parameters.Add(param);
                         solutionParams.Remove(solution.Key);
                     }
                 }
 
                 foreach (var name in solutionParams)
-                    config.Parameters.Add(new ParameterConfig(config) { Description = name, Name = name, IsChanged = (int)ParameterConfig.ChangeType.AddedNew });
+                    config.Parameters.Add(new ParameterConfig(config) { Description = name, Name = name, IsChanged = ParameterFlag.NEW });
             }
 
             // foldersIndex[i] holds the position of the last parameter placed in folder i. A

@@ -376,7 +376,7 @@ namespace ReportingPlusHost
 
 			ParameterConfig param = ((ParameterItem)item).Parameter;
 			// Indicator line
-			graphics.DrawImageUnscaled(imageList[param.InputMethod == PInputMethod.Text ? 1 : param.InputMethod == PInputMethod.Multivalue ? 2 : param.InputMethod == PInputMethod.Filepicking ? 9 : 3], X + 1, Y + 3);
+			graphics.DrawImageUnscaled(imageList[param.InputMethod == ParameterConfig.INPUT_SINGLE_ITEM ? 1 : param.InputMethod == ParameterConfig.INPUT_MULTI_ITEMS ? 2 : param.InputMethod == ParameterConfig.INPUT_FILE ? 9 : 3], X + 1, Y + 3);
 			// DataType is used directly as an index into imageList. Slots 5 and 6 are never
 			// loaded, so only types that map to a loaded slot draw an icon.
 			graphics.DrawImageUnscaled(imageList[param.DataType], X + 32, Y + 3);

@@ -113,8 +113,8 @@ namespace ReportingPlusHost
             // Index order must match the PrmType1..3 items: 0 string, 1 numeric, 2 date;
             // ApplyValues reverses this mapping.
             cmbType.SelectedIndex =
-                item.Parameter.DataType == ColumnBase.ExternalTypeEnum.Date ? 2 :
-                item.Parameter.DataType == ColumnBase.ExternalTypeEnum.Numeric ? 1 : 0;
+                item.Parameter.DataType == (int)ColumnBase.ExternalTypeEnum.Date ? 2 :
+                item.Parameter.DataType == (int)ColumnBase.ExternalTypeEnum.Numeric ? 1 : 0;
             cmbType.SelectedIndexChanged += new EventHandler(FieldChanged);
             cmbType.SetBounds(17, 218, 400, 20);
             this.Controls.Add(cmbType);
@@ -282,7 +282,7 @@ namespace ReportingPlusHost
         {
             // Only a date parameter without a pick-list gets the date control; every other case
             // uses DataEditor.
-            var t = parameter.DataType == InForum.DataEngine.ColumnBase.ExternalTypeEnum.Date && parameter.Dimension == null ? typeof(DateValidValue) : typeof(DataEditor);
+            var t = parameter.DataType == (int)InForum.DataEngine.ColumnBase.ExternalTypeEnum.Date && parameter.Dimension == null ? typeof(DateValidValue) : typeof(DataEditor);
             if (ctrlValue != null)
             {
                 ctrlValue.PerformLayout();
@@ -309,7 +309,7 @@ namespace ReportingPlusHost
             // The working copy keeps its fixed caption; the description text is written only to
             // the target parameter.
             if (param != parameter) param.Description = txtDescription.Text;
-            param.DataType = cmbType.SelectedIndex == 2 ? ColumnBase.ExternalTypeEnum.Date : cmbType.SelectedIndex == 1 ? ColumnBase.ExternalTypeEnum.Numeric : ColumnBase.ExternalTypeEnum.String;
+            param.DataType = (int)(cmbType.SelectedIndex == 2 ? ColumnBase.ExternalTypeEnum.Date : cmbType.SelectedIndex == 1 ? ColumnBase.ExternalTypeEnum.Numeric : ColumnBase.ExternalTypeEnum.String);
             param.InputMethod = cmbMulti.SelectedIndex - 1;
             param.Hidden = cmbHidden.SelectedIndex.ToString();
             // Value and UIValue come from the working copy, which the value field updated, not
@@ -396,7 +396,7 @@ namespace ReportingPlusHost
             {
                 if (param.Hidden != "1")
                 {
-                    Control ctrl = param.DataType == InForum.DataEngine.ColumnBase.ExternalTypeEnum.Date && param.Dimension == null ? (Control)new DateValidValue(param) : (Control)new DataEditor(param);
+                    Control ctrl = param.DataType == (int)InForum.DataEngine.ColumnBase.ExternalTypeEnum.Date && param.Dimension == null ? (Control)new DateValidValue(param) : (Control)new DataEditor(param);
                     ctrl.CreateControl();
                     ctrl.Visible = false;
                     // A header is added only where Folder changes between consecutive parameters,

@@ -34,14 +34,14 @@ namespace ReportingPlusHost
         {
             var asm = Assembly.GetExecutingAssembly();
             DocumentNames = new List<string>();
-            DocumentNames.Add(Text.GetLocal(asm, "GRFolder"));
-            DocumentNames.Add(Text.GetLocal(asm, "DocName"));
-            DocumentNames.Add(Text.GetLocal(asm, "GRDoc11"));
-            DocumentNames.Add(Text.GetLocal(asm, "GRDoc10"));
-            DocumentNames.Add(Text.GetLocal(asm, "GRDoc4"));
-            DocumentNames.Add(Text.GetLocal(asm, "GRDoc16"));
+            DocumentNames.Add(InForum.Resources.Text.GetLocal(asm, "GRFolder"));
+            DocumentNames.Add(InForum.Resources.Text.GetLocal(asm, "DocName"));
+            DocumentNames.Add(InForum.Resources.Text.GetLocal(asm, "GRDoc11"));
+            DocumentNames.Add(InForum.Resources.Text.GetLocal(asm, "GRDoc10"));
+            DocumentNames.Add(InForum.Resources.Text.GetLocal(asm, "GRDoc4"));
+            DocumentNames.Add(InForum.Resources.Text.GetLocal(asm, "GRDoc16"));
             DocumentNames.Add(string.Empty);
-            DOCUMENT_DESCRIPTION = Text.GetLocal(asm, "GeneralDocDesc");
+            DOCUMENT_DESCRIPTION = InForum.Resources.Text.GetLocal(asm, "GeneralDocDesc");
         }
 
         /// <summary>
