@@ -51,9 +51,10 @@ namespace InForum.Document
             }
         }
 
-        public static void Export(ExternalFormatedDocument document, DataSpace data, string file)
+        /// <summary>Writes the file by its extension, or one file a value of the split column; gives the files written.</summary>
+        public static List<string> Export(ExternalFormatedDocument document, DataSpace data, string file)
         {
-            Exporter.Export(document, data, file);
+            return Exporter.Export(document, data, file);
         }
 
         /// <summary>The tables drawn one after another; only the rows in view are painted.</summary>

@@ -21,22 +21,28 @@ namespace InForum.Document
 {
     internal static class Exporter
     {
-        public static void Export(ExternalFormatedDocument document, DataSpace data, string file)
+        public static List<string> Export(ExternalFormatedDocument document, DataSpace data, string file)
         {
             string extension = Path.GetExtension(file).ToLowerInvariant();
             if (extension != ".csv" && extension != ".xlsx" && extension != ".pdf" && extension != ".i3egl")
                 throw new ArgumentException("Cannot export to a file of the extension '" + Path.GetExtension(file) + "'.", "file");
+            List<string> files = new List<string>();
             if (string.IsNullOrEmpty(document.SplitColumn))
             {
                 Write(document, data, file, extension);
-                return;
+                files.Add(file);
+                return files;
             }
             string folder = Path.GetDirectoryName(Path.GetFullPath(file));
             string stem = Path.GetFileNameWithoutExtension(file);
             foreach (KeyValuePair<string, DataSpace> part in Split(data, document.SplitColumn))
-                Write(document, part.Value, Path.Combine(folder, stem + " " + SafeName(part.Key) + Path.GetExtension(file)), extension);
+            {
+                files.Add(Path.Combine(folder, stem + " " + SafeName(part.Key) + Path.GetExtension(file)));
+                Write(document, part.Value, files[files.Count - 1], extension);
+            }
             if (extension == ".i3egl")
                 document.Data = data;
+            return files;
         }
 
         private static void Write(ExternalFormatedDocument document, DataSpace data, string file, string extension)

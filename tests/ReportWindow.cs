@@ -1,0 +1,164 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using DomData.Controls;
+using Microsoft.Win32;
+using Xunit;
+
+namespace ReportingPlus.Tests
+{
+    public class ReportWindow
+    {
+        [Fact]
+        public void UnattendedRunWritesOutputNamedByMacros()
+        {
+            string folder = Run.NewFolder(), output;
+            string doc = Docs.Write(folder, "Fruit", "T-unattended");
+            Assert.Equal(0, Run.ReportingPlus(folder, out output, "/o", doc, Path.Combine(folder, "out {d} {Year}.csv"), "/m", "Year", "2025"));
+            string csv = File.ReadAllText(Path.Combine(folder, "out " + DateTime.Now.ToString("yyyy-MM-dd") + " 2025.csv"));
+            Assert.Contains("North;Apples;120", csv);
+            Assert.Contains("South;Pears;80", csv);
+        }
+
+        [Fact]
+        public void UnattendedRunOfMissingDocumentFails()
+        {
+            string folder = Run.NewFolder(), output;
+            Assert.Equal(255, Run.ReportingPlus(folder, out output, "/o", Path.Combine(folder, "none.i3egl"), Path.Combine(folder, "out.csv")));
+            Assert.Contains("none.i3egl", output);
+            Assert.False(File.Exists(Path.Combine(folder, "out.csv")));
+        }
+
+        [Fact]
+        public void DateExpressionNormalisesLikeDateSerial()
+        {
+            string folder = Run.NewFolder(), output;
+            string doc = Docs.Write(folder, "Fruit", "T-dates");
+            // Month 0 and day 0 step back: the last day of November of the year before.
+            Assert.Equal(0, Run.ReportingPlus(folder, out output, "/o", doc, Path.Combine(folder, "{Year}.csv"), "/m", "Year", "={Year}=1-1=1-1"));
+            Assert.True(File.Exists(Path.Combine(folder, (DateTime.Now.Year - 1) + "-11-30.csv")), output);
+        }
+
+        [Fact]
+        public void UnattendedRunMailsTheOutput()
+        {
+            string folder = Run.NewFolder(), output;
+            string doc = Docs.Write(folder, "Fruit", "T-mail");
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            var mail = new StringBuilder();
+            var server = new Thread(() =>
+            {
+                using (TcpClient client = listener.AcceptTcpClient())
+                using (var reader = new StreamReader(client.GetStream()))
+                using (var writer = new StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\r\n" })
+                {
+                    writer.WriteLine("220 localhost");
+                    string line;
+                    bool data = false;
+                    while ((line = reader.ReadLine()) != null)
+                    {
+                        mail.AppendLine(line);
+                        if (data)
+                        {
+                            if (line == ".")
+                            {
+                                data = false;
+                                writer.WriteLine("250 queued");
+                            }
+                        }
+                        else if (line.StartsWith("DATA"))
+                        {
+                            data = true;
+                            writer.WriteLine("354 go on");
+                        }
+                        else if (line.StartsWith("QUIT"))
+                        {
+                            writer.WriteLine("221 bye");
+                            break;
+                        }
+                        else
+                            writer.WriteLine("250 ok");
+                    }
+                }
+            });
+            server.Start();
+            int rc = Run.ReportingPlus(folder, out output, "/o", doc, Path.Combine(folder, "sent.csv"), "/s", "127.0.0.1," + port, "/f", "from@example.org", "/t", "a@example.org;b@example.org");
+            server.Join(10000);
+            listener.Stop();
+            Assert.Equal(0, rc);
+            string text = mail.ToString();
+            Assert.Contains("RCPT TO:<b@example.org>", text);
+            Assert.Contains("Subject: Fruit", text);
+            Assert.Contains("sent.csv", text);
+        }
+
+        private static void StoreRightsDate(string vendor, int daysAgo)
+        {
+            using (RegistryKey k = Registry.CurrentUser.CreateSubKey(@"Software\Classes\I3EGL\Licenses"))
+                k.SetValue(vendor.GetHashCode().ToString("X"), BitConverter.GetBytes((int)DateTime.UtcNow.ToOADate() - daysAgo), RegistryValueKind.Binary);
+        }
+
+        [Fact]
+        public void RightsFollowTheStoredTrialDate()
+        {
+            string vendor = "T-rights-" + Guid.NewGuid().ToString("N");
+            StoreRightsDate(vendor + "a", 3);
+            StoreRightsDate(vendor + "b", 30);
+            StoreRightsDate(vendor + "c", 90);
+            var proxy = new LicenseProxy(Path.Combine(Run.Bin, "ReportingPlus.exe"));
+            Assert.Equal(0, proxy.NotifyActivity(vendor + "a", 10));
+            Assert.Equal(1, proxy.NotifyActivity(vendor + "b", 10));
+            Assert.Equal(2, proxy.NotifyActivity(vendor + "c", 16));
+        }
+
+        [Fact]
+        public void ExpiredTrialStopsTheRun()
+        {
+            string folder = Run.NewFolder(), output;
+            string vendor = "T-expired-" + Guid.NewGuid().ToString("N");
+            StoreRightsDate(vendor, 61);
+            string doc = Docs.Write(folder, "Fruit", vendor);
+            Assert.Equal(255, Run.ReportingPlus(folder, out output, "/o", doc, Path.Combine(folder, "out.pdf")));
+            Assert.Contains(vendor, output);
+            Assert.False(File.Exists(Path.Combine(folder, "out.pdf")));
+        }
+
+        private static void WaitLoaded(TabPageControl tabs)
+        {
+            DateTime end = DateTime.Now.AddSeconds(30);
+            foreach (TabPageItem tab in tabs.Tabs)
+                while (((ThreadedControl)tab.Page).IsActive && DateTime.Now < end)
+                {
+                    Application.DoEvents();
+                    Thread.Sleep(20);
+                }
+        }
+
+        [Fact]
+        public void ClosingTabsRemovesReportsAndTheLastClosesTheWindow()
+        {
+            string folder = Run.NewFolder();
+            var form = new MainForm(new[] { Docs.Write(folder, "A", "T-tabs"), Docs.Write(folder, "B", "T-tabs") });
+            bool closed = false;
+            form.FormClosed += delegate { closed = true; };
+            form.Show();
+            var tabs = (TabPageControl)typeof(MainForm).GetField("mainTab", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+            WaitLoaded(tabs);
+            Assert.Equal("A (Report) & B (Report) - reporting plus", form.Text);
+            form.RemoveDocument(tabs.Tabs[0].Page);
+            Assert.Equal(1, tabs.Tabs.Count);
+            Assert.False(tabs.Visible);
+            Assert.Equal("B (Report) - reporting plus", form.Text);
+            form.RemoveDocument(tabs.Tabs[0].Page);
+            Assert.Equal(0, tabs.Tabs.Count);
+            Assert.True(closed);
+        }
+    }
+}
