@@ -44,12 +44,23 @@ namespace ReportingPlusHost
         internal static bool HasWriteAccess(string path)
         {
             // Any exception from the check, such as a missing path or denied ACL read, yields
-            // false.
+            // false; where the ACL check is not supported, whether the file opens for writing.
             bool canWrite = false;
             CurrentUserSecurity security = new CurrentUserSecurity();
             try
             {
                 canWrite = security.HasFileWriteAccess(path);
+            }
+            catch (System.PlatformNotSupportedException)
+            {
+                try
+                {
+                    using (System.IO.File.Open(path, System.IO.FileMode.Open, System.IO.FileAccess.Write))
+                        canWrite = true;
+                }
+                catch
+                {
+                }
             }
             catch
             {

@@ -646,7 +646,7 @@ namespace ReportingPlusHost
                 }
 
                 var fastZip = new ICSharpCode.SharpZipLib.Zip.FastZip();
-                fastZip.ExtractZip(fileName, repository, null);
+                fastZip.ExtractZip(fileName, targetDir, null);
 
             }
             catch (Exception error)
@@ -1298,6 +1298,7 @@ namespace ReportingPlusHost
                             // the same source always writes the same file in the working folder.
                             // Two documents whose hashes collide overwrite each other's file.
                             docPath = config.WorkingFolder + string.Format("\\Tmp{0:X4}.i3egl", solution.Path.GetHashCode() & 0xFFFF);
+                            Directory.CreateDirectory(config.WorkingFolder);
                             var writer = new XmlTextWriter(docPath, Encoding.UTF8);
                             document.WriteToXml(writer);
                             writer.Close();

@@ -205,9 +205,9 @@ namespace ReportingPlusHost
             {
                 while (true)
                 {
-                    // The search step is the length of "<Parameters>" from the last match
-                    // position, which moves past the tag just handled.
-                    target = documentContent.IndexOf("<Parameter ", target + "<Parameters>".Length);
+                    // The search starts at the last match position (the Parameters tag, then the
+                    // name just read), so the next tag is found however short the last one was.
+                    target = documentContent.IndexOf("<Parameter ", target);
                     if (target < 0)
                     {
                         break;
