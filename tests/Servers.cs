@@ -39,7 +39,7 @@ namespace ReportingPlus.Tests
         {
             string folder = Run.NewFolder(), output;
             int port = Docs.FreePort();
-            Process server = Start("dotnet", "\"" + Path.Combine(Repository, "stubs", "SqlServer", "bin", "Release", "net10.0", "SqlServer.dll") + "\" " + port + " \"" + Path.Combine(folder, "shop.sqlite") + "\"", "127.0.0.1");
+            Process server = Start("dotnet", "\"" + Path.Combine(Repository, "stubs", "SqlServer", "bin", "Debug", "net10.0", "SqlServer.dll") + "\" " + port + " \"" + Path.Combine(folder, "shop.sqlite") + "\"", "127.0.0.1");
             try
             {
                 string connection = "Server=127.0.0.1," + port + ";Database=shop;User Id=sa;Password=x";
