@@ -166,21 +166,11 @@ namespace ReportingPlusHost
             if (this.txtSplit.InternalEditor.Text.Trim().Length > 0)
                 AddElement(root, "SplitColumn", this.txtSplit.InternalEditor.Text.Trim());
 
-            // The values opening the document now would apply (MainForm.SetParameter): the
-            // database value, or for a multi-value reference ('-' first) the UI value with ", "
-            // turned into line breaks.
+            // The values opening the document now would apply.
             foreach (ParameterConfig parameterConfig in config.Parameters)
             {
-                if (parameterConfig.Value == null)
-                    continue;
-                ExternalParameter rec = document.Parameters.Find(p => p.Name == parameterConfig.Name);
-                if (rec == null)
-                    continue;
-                bool multiple = !string.IsNullOrEmpty(rec.Reference) && rec.Reference[0] == '-';
-                string value = multiple ? parameterConfig.UIValue : parameterConfig.DBValue;
-                if (multiple && value != null)
-                    value = value.Replace(", ", "\n");
-                AddElement(root, "Parameter", value).SetAttribute("Name", parameterConfig.Name);
+                if (MainForm.SetParameter(document.Parameters, parameterConfig))
+                    AddElement(root, "Parameter", document.Parameters.GetValue(parameterConfig.Name)).SetAttribute("Name", parameterConfig.Name);
             }
 
             if (!string.IsNullOrEmpty(config.MailServer))

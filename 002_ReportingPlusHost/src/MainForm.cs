@@ -1327,7 +1327,7 @@ namespace ReportingPlusHost
         /// breaks, while other parameters take the database value. Returns false when there is no
         /// value or no parameter matches.
         /// </summary>
-        private bool SetParameter(ExternalParameters parameters, ParameterConfig cfg)
+        internal static bool SetParameter(ExternalParameters parameters, ParameterConfig cfg)
         {
             if (cfg.Value == null)
                 return false;
