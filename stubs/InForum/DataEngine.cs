@@ -29,8 +29,6 @@ namespace InForum.DataEngine
         public double?[] doubleData;
         public MeasureSpace Space;
 
-        public int Rows { get { return stringData != null ? stringData.Length : doubleData != null ? doubleData.Length : 0; } }
-
         /// <summary>The cell as text: numbers invariant, dates (OLE date minus 2) as yyyy-MM-dd.</summary>
         public string GetText(int row)
         {

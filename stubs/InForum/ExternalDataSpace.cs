@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Xml;
@@ -370,15 +371,7 @@ namespace InForum.Document.Template.ExternalDataSpace
                 if (id != null && seen.Add(IdText(row[id])))
                     rows.Add(row);
             if (sort != null)
-            {
-                List<DataRow> ordered = new List<DataRow>(rows);
-                rows.Sort((a, b) =>
-                {
-                    double x, y;
-                    int c = double.TryParse(Convert.ToString(a[sort], CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out x) && double.TryParse(Convert.ToString(b[sort], CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out y) ? x.CompareTo(y) : string.Compare(Convert.ToString(a[sort]), Convert.ToString(b[sort]), StringComparison.CurrentCulture);
-                    return c != 0 ? c : ordered.IndexOf(a).CompareTo(ordered.IndexOf(b));
-                });
-            }
+                rows = rows.OrderBy(r => r[sort], Comparer<object>.Create(CompareSort)).ToList();
             DimensionSpace d = new DimensionSpace(rows.Count + 1) { Text = space.Name };
             for (int n = 0; n < rows.Count; n++)
             {
@@ -387,6 +380,15 @@ namespace InForum.Document.Template.ExternalDataSpace
                 d.Caption[n + 1] = c is DateTime ? ((DateTime)c).ToString("yyyy-MM-dd") : Convert.ToString(c, CultureInfo.CurrentCulture);
             }
             return d;
+        }
+
+        /// <summary>Numbers by value, anything else as text.</summary>
+        private static int CompareSort(object a, object b)
+        {
+            double x, y;
+            if (double.TryParse(Convert.ToString(a, CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out x) && double.TryParse(Convert.ToString(b, CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out y))
+                return x.CompareTo(y);
+            return string.Compare(Convert.ToString(a), Convert.ToString(b), StringComparison.CurrentCulture);
         }
 
         /// <summary>Ids of dates are their OLE dates minus 2.</summary>
