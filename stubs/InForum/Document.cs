@@ -32,7 +32,7 @@ namespace InForum.Document
                 if (hadAdditions)
                     notes.Text = Encoding.UTF8.GetString(document.SerializedAdditionalData);
                 bottom.Controls.Add(notes);
-                bottom.Controls.Add(new Label { Text = "Notes", Dock = DockStyle.Top, Height = 20, Font = new Font(Font, FontStyle.Bold) });
+                bottom.Controls.Add(new Label { Text = InForum.Resources.Text.Get("Notes"), Dock = DockStyle.Top, Height = 20, Font = new Font(Font, FontStyle.Bold) });
                 Controls.Add(bottom);
             }
             if (model.Info.Count > 0)

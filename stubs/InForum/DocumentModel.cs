@@ -49,11 +49,11 @@ namespace InForum.Document
 
         public static ReportModel Build(ExternalFormatedDocument document, DataSpace data)
         {
-            ReportModel model = new ReportModel { Title = string.IsNullOrEmpty(document.Name) ? "Report" : document.Name };
+            ReportModel model = new ReportModel { Title = string.IsNullOrEmpty(document.Name) ? InForum.Resources.Text.Get("Report") : document.Name };
             model.IsCube = document.DoumentType == (int)ExternalFormatedDocument.DocumentType.Cube;
             if (!string.IsNullOrEmpty(document.RdlTemplatePath))
             {
-                string line = "Template: " + Path.GetFileNameWithoutExtension(document.RdlTemplatePath);
+                string line = InForum.Resources.Text.GetLocal(typeof(ReportModel).Assembly, "Template", Path.GetFileNameWithoutExtension(document.RdlTemplatePath));
                 string description = TemplateDescription(document.RdlTemplatePath);
                 model.Info.Add(string.IsNullOrEmpty(description) ? line : line + " - " + description);
             }
@@ -191,7 +191,7 @@ namespace InForum.Document
             List<int> rows = Sorted(Enumerable.Range(0, rowCount), groups);
             AddGroups(table, shown, groups, 0, rows, summary);
             if (summary > 0)
-                table.Rows.Add(SumRow(shown, rows, RowKind.Total, 0, "Total"));
+                table.Rows.Add(SumRow(shown, rows, RowKind.Total, 0, InForum.Resources.Text.Get("Total")));
             return table;
         }
 
@@ -222,7 +222,7 @@ namespace InForum.Document
                 table.Rows.Add(new ModelRow { Kind = RowKind.Group, Level = level, Cells = header });
                 AddGroups(table, shown, groups, level + 1, run, summary);
                 if (summary == 2)
-                    table.Rows.Add(SumRow(shown, run, RowKind.Subtotal, level, "Total " + by.Cell(run[0])));
+                    table.Rows.Add(SumRow(shown, run, RowKind.Subtotal, level, InForum.Resources.Text.GetLocal(typeof(ReportModel).Assembly, "TotalOf", by.Cell(run[0]))));
             }
         }
 
@@ -259,7 +259,7 @@ namespace InForum.Document
             int width = columnRuns.Count + (summary > 0 ? 1 : 0);
             if (summary > 0)
             {
-                table.Headers.Add("Total");
+                table.Headers.Add(InForum.Resources.Text.Get("Total"));
                 table.Numeric.Add(true);
             }
             double?[] totals = new double?[width];
@@ -281,7 +281,7 @@ namespace InForum.Document
                 table.Rows.Add(new ModelRow { Kind = RowKind.Detail, Cells = new object[] { down.Cell(run[0]) }.Concat(sums.Select(s => (object)s)).ToArray() });
             }
             if (summary > 0)
-                table.Rows.Add(new ModelRow { Kind = RowKind.Total, Cells = new object[] { "Total" }.Concat(totals.Select(s => (object)s)).ToArray() });
+                table.Rows.Add(new ModelRow { Kind = RowKind.Total, Cells = new object[] { InForum.Resources.Text.Get("Total") }.Concat(totals.Select(s => (object)s)).ToArray() });
             return table;
         }
 
@@ -308,7 +308,7 @@ namespace InForum.Document
                 table.Rows.Add(row);
             }
             if (summary > 0 && rowCount > 0)
-                table.Rows.Add(SumRow(shown, rows, RowKind.Total, 0, "Total"));
+                table.Rows.Add(SumRow(shown, rows, RowKind.Total, 0, InForum.Resources.Text.Get("Total")));
             return table;
         }
     }
