@@ -145,17 +145,23 @@ namespace ReportingPlus.Tests
         public void ClosingTabsRemovesReportsAndTheLastClosesTheWindow()
         {
             string folder = Run.NewFolder();
-            var form = new MainForm(new[] { Docs.Write(folder, "A", "T-tabs"), Docs.Write(folder, "B", "T-tabs") });
+            string cube = Docs.Write(folder, "B", "T-tabs");
+            File.WriteAllText(cube, File.ReadAllText(cube).Replace("DocumentType=\"10\"", "DocumentType=\"11\""));
+            var form = new MainForm(new[] { Docs.Write(folder, "A", "T-tabs"), cube });
             bool closed = false;
             form.FormClosed += delegate { closed = true; };
             form.Show();
             var tabs = (TabPageControl)typeof(MainForm).GetField("mainTab", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
             WaitLoaded(tabs);
-            Assert.Equal("A (Report) & B (Report) - reporting plus", form.Text);
+            Assert.Equal("A (Report) & B (Cube) - reporting plus", form.Text);
             form.RemoveDocument(tabs.Tabs[0].Page);
             Assert.Equal(1, tabs.Tabs.Count);
             Assert.False(tabs.Visible);
-            Assert.Equal("B (Report) - reporting plus", form.Text);
+            Assert.Equal("B (Cube) - reporting plus", form.Text);
+            // The menu follows the report now shown: a cube has no templates but sends additions.
+            var file = (ToolStripMenuItem)((MenuStrip)typeof(MainForm).GetField("mainMenu", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).Items[0];
+            Assert.False(file.DropDownItems[0].Enabled);
+            Assert.True(file.DropDownItems[9].Enabled);
             form.RemoveDocument(tabs.Tabs[0].Page);
             Assert.Equal(0, tabs.Tabs.Count);
             Assert.True(closed);
