@@ -35,6 +35,16 @@ namespace ReportingPlus.Tests
         }
 
         [Fact]
+        public void ExecutedTaskWritesItsOutputAndLeavesNoWindow()
+        {
+            string folder = Run.NewFolder(), output;
+            string task = Path.Combine(folder, "Fruit''Daily.i3skgl");
+            File.WriteAllText(task, "<scheduler type=\"1\" folder=\"" + folder + "\"><egl>" + Docs.Write(folder, "Fruit", "T-execute") + "</egl></scheduler>");
+            Assert.Equal(0, Run.ReportingPlus(folder, out output, "/execute", task));
+            Assert.StartsWith("%PDF", File.ReadAllText(Path.Combine(folder, "Fruit Daily.pdf")));
+        }
+
+        [Fact]
         public void DateExpressionNormalisesLikeDateSerial()
         {
             string folder = Run.NewFolder(), output;
