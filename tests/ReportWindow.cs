@@ -26,6 +26,18 @@ namespace ReportingPlus.Tests
         }
 
         [Fact]
+        public void ListValueReachesTheOdbcSourceOfTheExample()
+        {
+            string folder = Run.NewFolder(), output;
+            string doc = Path.Combine(Run.Bin, "..", "..", "..", "..", "example", "Solutions", "Sales", "Sales by region.i3egl");
+            Assert.Equal(0, Run.ReportingPlus(folder, out output, "/o", doc, Path.Combine(folder, "out.csv"), "/m", "Year", "2025", "/m", "Region", "'N', 'E'"));
+            string csv = File.ReadAllText(Path.Combine(folder, "out.csv"));
+            Assert.Contains("North;Apples;120", csv);
+            Assert.Contains("East;Pears;60", csv);
+            Assert.DoesNotContain("South", csv);
+        }
+
+        [Fact]
         public void UnattendedRunOfMissingDocumentFails()
         {
             string folder = Run.NewFolder(), output;
@@ -39,9 +51,12 @@ namespace ReportingPlus.Tests
         {
             string folder = Run.NewFolder(), output;
             string task = Path.Combine(folder, "Fruit''Daily.i3skgl");
-            File.WriteAllText(task, "<scheduler type=\"1\" folder=\"" + folder + "\"><egl>" + Docs.Write(folder, "Fruit", "T-execute") + "</egl></scheduler>");
-            Assert.Equal(0, Run.ReportingPlus(folder, out output, "/execute", task));
-            Assert.StartsWith("%PDF", File.ReadAllText(Path.Combine(folder, "Fruit Daily.pdf")));
+            File.WriteAllText(task, "<scheduler type=\"1\" folder=\"" + folder + "\"><egl>" + Docs.Write(folder, "Fruit", "T-execute") + "</egl><SplitColumn>Region</SplitColumn></scheduler>");
+            Assert.Equal(0, Run.ReportingPlus(folder, out output, "/execute", task, "Daily"));
+            // One file a value of the task's split column.
+            Assert.StartsWith("%PDF", File.ReadAllText(Path.Combine(folder, "Fruit Daily North.pdf")));
+            Assert.StartsWith("%PDF", File.ReadAllText(Path.Combine(folder, "Fruit Daily South.pdf")));
+            Assert.False(File.Exists(Path.Combine(folder, "Fruit Daily.pdf")));
         }
 
         [Fact]
@@ -138,6 +153,15 @@ namespace ReportingPlus.Tests
             Assert.Equal(255, Run.ReportingPlus(folder, out output, "/o", doc, Path.Combine(folder, "out.pdf")));
             Assert.Contains(vendor, output);
             Assert.False(File.Exists(Path.Combine(folder, "out.pdf")));
+            // Two reports of the vendor opened together are both refused.
+            var form = new MainForm(new[] { doc, Docs.Write(folder, "Veg", vendor) });
+            form.Show();
+            var tabs = (TabPageControl)typeof(MainForm).GetField("mainTab", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+            WaitLoaded(tabs);
+            Assert.Equal(2, tabs.Tabs.Count);
+            foreach (TabPageItem tab in tabs.Tabs)
+                Assert.Contains(vendor, ((ThreadedControl)tab.Page).ProcessingErrorTrace(true));
+            form.Close();
         }
 
         private static void WaitLoaded(TabPageControl tabs)

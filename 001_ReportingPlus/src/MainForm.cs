@@ -336,6 +336,7 @@ if(!File.Exists(fileName))return;
 if(string.Compare(Path.GetExtension(fileName),".i3skgl",true)==0){fileName=Program.ReadConfig(fileName);}
 ExternalFormatedDocument doc=Program.PrepareEGLDocument(fileName);
 if(doc!=null){if(!string.IsNullOrEmpty(templateFolder))doc.Templates.Add(new ExternalTemplate(templateFolder));
+if(!string.IsNullOrEmpty(Program.splitColumn))doc.SplitColumn=Program.splitColumn;
 ThreadedControl control=new ThreadedControl(doc,null);
 if(this.executeFlag)control.ExecuteShell=false;
 control.Dock=DockStyle.Fill;

@@ -17,7 +17,7 @@ namespace ReportingPlus
 	static class Program
 	{
         static string vendorName;
-        static string splitColumn;
+        internal static string splitColumn;
         static int connectionType;
         static string connectionString;
         static string outputSchedule;

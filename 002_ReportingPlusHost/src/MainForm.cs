@@ -377,7 +377,7 @@ namespace ReportingPlusHost
                 // the UI thread.
                 proc.EnableRaisingEvents = true;
                 proc.StartInfo.FileName = config.ReportingPlus;
-                proc.StartInfo.Arguments = "/execute \"" + Environment.CurrentDirectory + "\\Scheduler\\" + Path.GetFileNameWithoutExtension(solution.Path) + "''" + taskName + ".i3skgl\"";
+                proc.StartInfo.Arguments = "/execute \"" + Environment.CurrentDirectory + "\\Scheduler\\" + Path.GetFileNameWithoutExtension(solution.Path) + "''" + taskName + ".i3skgl\" \"" + taskName + "\"";
                 proc.Exited += new EventHandler(proces_Exited);
                 proc.Start();
             }

@@ -347,9 +347,14 @@ namespace InForum.Document.Template.ExternalDataSpace
             return all ?? new DataTable();
         }
 
+        /// <summary>A value of several lines (a list) stands as its lines separated by ", ".</summary>
         private string ApplyMacros(string text)
         {
-            return DataSpace.ReplaceMacros(text, MacroValue);
+            return DataSpace.ReplaceMacros(text, delegate (string name)
+            {
+                string value = MacroValue(name);
+                return value == null ? null : string.Join(", ", value.Split(new[] { "\r\n", "\n" }, StringSplitOptions.None));
+            });
         }
 
         private static DataColumn Find(DataTable table, string name, int fallback)
