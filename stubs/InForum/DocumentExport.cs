@@ -49,6 +49,8 @@ namespace InForum.Document
         {
             if (extension == ".i3egl")
             {
+                // A report file opens as a report, not as a run writing to where it was written.
+                document.OutputFile = null;
                 document.Data = data;
                 using (XmlTextWriter writer = new XmlTextWriter(file, new UTF8Encoding(false)))
                     document.WriteToXml(writer);
