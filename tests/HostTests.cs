@@ -71,39 +71,10 @@ namespace ReportingPlus.Tests
             return null;
         }
 
-        /// <summary>
-        /// Until disposed, hands the first modal form of type T to act and closes any other modal
-        /// form (a message box, or that form when act left it open), so that a fault ends in a
-        /// failed assertion, not a hung test.
-        /// </summary>
+        /// <summary>Until disposed, hands the first modal form, a T, to act and closes any other.</summary>
         internal static IDisposable Unattended<T>(Action<T> act = null) where T : Form
         {
-            var timer = new Timer { Interval = 100 };
-            bool handled = false;
-            timer.Tick += delegate
-            {
-                foreach (Form f in Application.OpenForms.Cast<Form>().ToArray())
-                {
-                    if (!f.Visible || !f.Modal)
-                        continue;
-                    if (act == null || !(f is T) || handled)
-                        f.Close();
-                    else
-                    {
-                        handled = true;
-                        try
-                        {
-                            act((T)f);
-                        }
-                        catch
-                        {
-                            f.Close();
-                        }
-                    }
-                }
-            };
-            timer.Start();
-            return timer;
+            return act == null ? new Modals() : new Modals(form => act((T)form));
         }
     }
 

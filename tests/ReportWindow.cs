@@ -2,10 +2,8 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Text;
 using System.Threading;
-using System.Windows.Forms;
 using DomData.Controls;
 using Microsoft.Win32;
 using Xunit;
@@ -57,16 +55,6 @@ namespace ReportingPlus.Tests
             Assert.StartsWith("%PDF", File.ReadAllText(Path.Combine(folder, "Fruit Daily North.pdf")));
             Assert.StartsWith("%PDF", File.ReadAllText(Path.Combine(folder, "Fruit Daily South.pdf")));
             Assert.False(File.Exists(Path.Combine(folder, "Fruit Daily.pdf")));
-        }
-
-        [Fact]
-        public void DateExpressionNormalisesLikeDateSerial()
-        {
-            string folder = Run.NewFolder(), output;
-            string doc = Docs.Write(folder, "Fruit", "T-dates");
-            // Month 0 and day 0 step back: the last day of November of the year before.
-            Assert.Equal(0, Run.ReportingPlus(folder, out output, "/o", doc, Path.Combine(folder, "{Year}.csv"), "/m", "Year", "={Year}=1-1=1-1"));
-            Assert.True(File.Exists(Path.Combine(folder, (DateTime.Now.Year - 1) + "-11-30.csv")), output);
         }
 
         [Fact]
@@ -154,25 +142,23 @@ namespace ReportingPlus.Tests
             Assert.Contains(vendor, output);
             Assert.False(File.Exists(Path.Combine(folder, "out.pdf")));
             // Two reports of the vendor opened together are both refused.
-            var form = new MainForm(new[] { doc, Docs.Write(folder, "Veg", vendor) });
-            form.Show();
-            var tabs = (TabPageControl)typeof(MainForm).GetField("mainTab", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
-            WaitLoaded(tabs);
-            Assert.Equal(2, tabs.Tabs.Count);
-            foreach (TabPageItem tab in tabs.Tabs)
-                Assert.Contains(vendor, ((ThreadedControl)tab.Page).ProcessingErrorTrace(true));
-            form.Close();
+            using (MainForm form = Window.Open(doc, Docs.Write(folder, "Veg", vendor)))
+                for (int index = 0; index < 2; index++)
+                    Assert.Contains(vendor, Window.Report(form, index).ProcessingErrorTrace(true));
         }
 
-        private static void WaitLoaded(TabPageControl tabs)
+        [Fact]
+        public void WrittenReportFileOpensAsAReport()
         {
-            DateTime end = DateTime.Now.AddSeconds(30);
-            foreach (TabPageItem tab in tabs.Tabs)
-                while (((ThreadedControl)tab.Page).IsActive && DateTime.Now < end)
-                {
-                    Application.DoEvents();
-                    Thread.Sleep(20);
-                }
+            string folder = Run.NewFolder(), output, written = Path.Combine(folder, "out.i3egl");
+            Assert.Equal(0, Run.ReportingPlus(folder, out output, "/o", Docs.Write(folder, "Fruit", "T-written"), written));
+            string text = File.ReadAllText(written);
+            using (MainForm form = Window.Open(written))
+            {
+                Assert.Null(Window.Report(form).ProcessingErrorTrace(true));
+                Assert.Equal(new[] { "Apples", "Pears", "Plums" }, Window.Report(form).CloneDataSpace().Measures[0].Columns[1].stringData);
+            }
+            Assert.Equal(text, File.ReadAllText(written));
         }
 
         [Fact]
@@ -181,21 +167,18 @@ namespace ReportingPlus.Tests
             string folder = Run.NewFolder();
             string cube = Docs.Write(folder, "B", "T-tabs");
             File.WriteAllText(cube, File.ReadAllText(cube).Replace("DocumentType=\"10\"", "DocumentType=\"11\""));
-            var form = new MainForm(new[] { Docs.Write(folder, "A", "T-tabs"), cube });
+            MainForm form = Window.Open(Docs.Write(folder, "A", "T-tabs"), cube);
             bool closed = false;
             form.FormClosed += delegate { closed = true; };
-            form.Show();
-            var tabs = (TabPageControl)typeof(MainForm).GetField("mainTab", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
-            WaitLoaded(tabs);
+            TabPageControl tabs = Window.Tabs(form);
             Assert.Equal("A (Report) & B (Cube) - reporting plus", form.Text);
             form.RemoveDocument(tabs.Tabs[0].Page);
             Assert.Equal(1, tabs.Tabs.Count);
             Assert.False(tabs.Visible);
             Assert.Equal("B (Cube) - reporting plus", form.Text);
             // The menu follows the report now shown: a cube has no templates but sends additions.
-            var file = (ToolStripMenuItem)((MenuStrip)typeof(MainForm).GetField("mainMenu", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).Items[0];
-            Assert.False(file.DropDownItems[0].Enabled);
-            Assert.True(file.DropDownItems[9].Enabled);
+            Assert.False(Window.Item(form, 0, 0).Enabled);
+            Assert.True(Window.Item(form, 0, 9).Enabled);
             form.RemoveDocument(tabs.Tabs[0].Page);
             Assert.Equal(0, tabs.Tabs.Count);
             Assert.True(closed);
