@@ -196,15 +196,29 @@ namespace ReportingPlus.Tests
             string file = Docs.Write(Run.NewFolder(), "Fruit", "T-menu");
             File.WriteAllText(file, File.ReadAllText(file).Replace("<Space Kind=\"Measure\"", "<Space Kind=\"Dimension\" Name=\"Region\" Identity=\"Id\" Description=\"Name\">" +
                 "<Source Type=\"1\" Connection=\"Id,0&#xA;Name,0\"><Data>North;Northern\nSouth;Southern</Data></Source></Space>\n<Space Kind=\"Measure\""));
+            Func<Form, string, object> field = (tool, name) => typeof(AnonymiseTool).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tool);
             using (MainForm form = Window.Open(file))
             {
                 using (new Modals(tool =>
                 {
-                    ((TextBox)typeof(AnonymiseTool).GetField("patern", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tool)).Text = "X0*";
-                    ((Button)typeof(AnonymiseTool).GetField("action", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tool)).PerformClick();
+                    ((TextBox)field(tool, "patern")).Text = "X0*";
+                    ((Button)field(tool, "action")).PerformClick();
                 }))
                     Window.Item(form, 0, 11).PerformClick();
                 Assert.Equal(new[] { "(undefined)", "Xo******", "Xo******" }, Window.Report(form).CloneDataSpace().GetDimension("Region").Caption);
+            }
+            // A report without dimensions: the strings of the chosen column.
+            using (MainForm form = Window.Open(Docs.Write(Run.NewFolder(), "Fruit", "T-menu")))
+            {
+                using (new Modals(tool =>
+                {
+                    ((RadioButton)field(tool, "colRadio")).Checked = true;
+                    ((ComboBox)field(tool, "columns")).SelectedIndex = 1;
+                    ((TextBox)field(tool, "patern")).Text = "X0*";
+                    ((Button)field(tool, "action")).PerformClick();
+                }))
+                    Window.Item(form, 0, 11).PerformClick();
+                Assert.Equal(new[] { "Xp****", "Xe***", "Xl***" }, Window.Report(form).CloneDataSpace().Measures[0].Columns[1].stringData);
             }
         }
 

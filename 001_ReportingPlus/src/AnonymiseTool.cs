@@ -96,7 +96,7 @@ namespace ReportingPlus
 
             // Choose column
             colRadio = new RadioButton { Text = InForum.Resources.Text.GetLocal(asm, "ANColumn") };
-            dimRadio.CheckedChanged += new EventHandler(Radio_CheckedChanged);
+            colRadio.CheckedChanged += new EventHandler(Radio_CheckedChanged);
             colRadio.SetBounds(10, 150, 260, 22);
             Controls.Add(colRadio);
 
@@ -148,8 +148,8 @@ namespace ReportingPlus
 
             // Select dimension tool
             dimRadio.Checked = true;
-            dimensions.SelectedIndex = 0;
-            columns.SelectedIndex = 0;
+            dimensions.SelectedIndex = dimensions.Items.Count > 0 ? 0 : -1;
+            columns.SelectedIndex = columns.Items.Count > 0 ? 0 : -1;
         }
 
         /// <summary>
@@ -267,6 +267,11 @@ namespace ReportingPlus
             // Anonimize dimension sources if any
             if (dimRadio.Checked)
             {
+                if (dimensions.SelectedIndex < 0)
+                {
+                    return;
+                }
+
                 DimensionSpace d = dataSpace.Dimensions[dimensions.SelectedIndex];
                 for (int n = 0; n < d.LoadedRows; n++)
                 {
@@ -277,6 +282,11 @@ namespace ReportingPlus
             // Otherwise anonimize string values within column
             else
             {
+                if (columns.SelectedIndex < 0 || dataSpace.Columns[columns.SelectedIndex].Formula != null)
+                {
+                    return;
+                }
+
                 string[] colData = dataSpace.Columns[columns.SelectedIndex].stringData;
                 if (colData == null)
                 {

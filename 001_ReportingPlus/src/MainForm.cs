@@ -188,16 +188,14 @@ MessageBox.Show((ret==null) ? InForum.Resources.Text.GetLocal(Assembly.GetExecut
 void externalSave_Click(object sender,EventArgs e) {
 ThreadedControl activeControl=GetCurrentDocument(true);
 if(activeControl==null)return;
-SaveFileDialog dialog=new SaveFileDialog();
+using(SaveFileDialog dialog=new SaveFileDialog()){
 dialog.AddExtension=true;
 dialog.Filter="External Data Space |*.i3edl";
 dialog.RestoreDirectory=true;
 if(dialog.ShowDialog()==DialogResult.OK){
 byte[] p=activeControl.Document.GetExternalDataSpace();
-FileStream fs=new FileStream(dialog.FileName,FileMode.Create,FileAccess.Write,FileShare.None);
-fs.Write(p,0,p.Length);
-fs.Close();}
-dialog.Dispose();}
+using(FileStream fs=new FileStream(dialog.FileName,FileMode.Create,FileAccess.Write,FileShare.None))
+fs.Write(p,0,p.Length);}}}
 
 void summaryItem_DropDownItemClicked(object sender,ToolStripItemClickedEventArgs e){
 // Changing totals or grouping updates the shared static value and then calls ChangeTemplate(null)

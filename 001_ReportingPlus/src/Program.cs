@@ -141,11 +141,12 @@ namespace ReportingPlus
 		/// </summary>
 		internal static string ReadConfig(string xmlPath)
 		{
+			XmlTextReader xmlr = null;
 			try
 			{
 				if (macros == null)
 					macros = new Dictionary<string, string>();
-				XmlTextReader xmlr = new XmlTextReader(xmlPath);
+				xmlr = new XmlTextReader(xmlPath);
 				// A null resolver stops external DTDs and entities from being fetched.
 				xmlr.XmlResolver = null;
 				while (xmlr.Read())
@@ -190,7 +191,7 @@ namespace ReportingPlus
 						case "Parameter":
 							string name = xmlr.GetAttribute("Name");
 							// An empty element or one without text stores an empty string.
-							macros[name] = !string.IsNullOrEmpty(name) && !xmlr.IsEmptyElement && xmlr.Read() && xmlr.HasValue ? xmlr.Value : string.Empty;
+							macros[name ?? string.Empty] = !string.IsNullOrEmpty(name) && !xmlr.IsEmptyElement && xmlr.Read() && xmlr.HasValue ? xmlr.Value : string.Empty;
 							break;
 						case "Smtp":
                             smtpAddress = xmlr.GetAttribute("Server");
@@ -234,16 +235,21 @@ namespace ReportingPlus
 			{
                 DisplayException(e);
 			}
+			finally
+			{
+				if (xmlr != null)
+					xmlr.Close();
+			}
 			return xmlPath;
 		}
 		
 		internal static ExternalFormatedDocument PrepareEGLDocument(string documentName)
 		{
-			FileStream stream = new FileStream(documentName, FileMode.Open, FileAccess.Read);
-			ExternalFormatedDocument doc = new ExternalFormatedDocument(stream);
+			ExternalFormatedDocument doc;
 			// The stream is closed straight after construction, so the constructor must finish
 			// reading the document.
-			stream.Close();
+			using (FileStream stream = new FileStream(documentName, FileMode.Open, FileAccess.Read))
+				doc = new ExternalFormatedDocument(stream);
 			// Only sources whose numeric type equals connectionType are redirected. A type of 0
 			// leaves every source as it is.
 			if (connectionType > 0 && !string.IsNullOrEmpty(connectionString))
@@ -491,7 +497,7 @@ namespace ReportingPlus
             if (!string.IsNullOrEmpty(smtpFrom))
                 mail.From = new MailAddress(smtpFrom, "reporting plus");
             // Recipients are separated by semicolons, and empty entries are dropped.
-            foreach (string email in smtpTo.Split(new char[] { ';' }, System.StringSplitOptions.RemoveEmptyEntries))
+            foreach (string email in (smtpTo ?? string.Empty).Split(new char[] { ';' }, System.StringSplitOptions.RemoveEmptyEntries))
                 mail.To.Add(new MailAddress(email));
             mail.Subject = inputDoc.Name;
             // The body is the description, a blank line, then one "name = value" line per
@@ -517,7 +523,9 @@ namespace ReportingPlus
                     smtpClient.Credentials = new NetworkCredential(smtpAuthenticationUser, smtpAuthenticationPassword);
                 }
             }
-            smtpClient.Send(mail);
+            using (mail)
+            using (smtpClient)
+                smtpClient.Send(mail);
 #endregion Send outputFile to addresses defined in EGL
         }
 
