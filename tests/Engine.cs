@@ -2,6 +2,7 @@ using System;
 using System.Data.Odbc;
 using System.IO;
 using System.Linq;
+using DomData.Controls;
 using InForum.Document.Template.ExternalFormatedDocument;
 using ReportingPlusHost;
 using Xunit;
@@ -33,7 +34,8 @@ namespace ReportingPlus.Tests
                 "<Connection Type=\"3\" Server=\"Driver=SQLite3;Database=" + database + "\" />\n<Parameters>\n" +
                 "<Parameter Name=\"Year\" Description=\"Year\" Type=\"7\" StartValue=\"2000\" />\n" +
                 "<Parameter Name=\"Region\" Description=\"Regions\" Type=\"0\" MultiValue=\"1\">SELECT code AS Id, name AS Name, sort AS Sort FROM regions</Parameter>\n" +
-                "<Parameter Name=\"Product\" Description=\"Product\" Type=\"0\">A;Apples\nP;Pears</Parameter>\n" +
+                "<Parameter Name=\"Product\" Description=\"Product\" Type=\"0\">A;Apples (red)\nP;Pears</Parameter>\n" +
+                "<Parameter Name=\"Due\" Description=\"Due\" Type=\"8\" Hidden=\"1\" />\n" +
                 "</Parameters>\n</applicationSettings>\n</configuration>");
             Environment.CurrentDirectory = folder;
             var config = new AppConfig(Path.Combine(folder, "ReportingPlusHost.exe"), true);
@@ -51,7 +53,16 @@ namespace ReportingPlus.Tests
             var region = config.Parameters.Single(p => p.Name == "Region").Dimension;
             Assert.Equal(new[] { "(undefined)", "North", "South" }, region.Caption);
             Assert.Equal(new[] { "", "N", "S" }, region.IDStr);
-            Assert.Equal(new[] { "(undefined)", "Apples", "Pears" }, config.Parameters.Single(p => p.Name == "Product").Dimension.Caption);
+            ParameterConfig product = config.Parameters.Single(p => p.Name == "Product");
+            Assert.Equal(new[] { "(undefined)", "Apples (red)", "Pears" }, product.Dimension.Caption);
+            // A hidden date without a value is accepted as no input.
+            Assert.Equal(string.Empty, config.Parameters.Single(p => p.Name == "Due").UIValue);
+            // The popup's filter: * and ? are wildcards, any other character is taken as typed.
+            var list = new ParameterValidValues(200, new DataEditor(product).InternalEditor);
+            Host.Get<PromptTextBox>(list, "txtEdit").Text = "*(red)";
+            Host.Call(list, "ApplyMask", 0);
+            Assert.Equal(1, Host.Get<int>(list, "selectedIndex"));
+            Assert.Equal(0, product.Dimension.GetDisableState(1));
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Drawing;
 using System.Reflection;
 using System.Windows.Forms;
 using System.Xml;
@@ -38,14 +39,28 @@ namespace ReportingPlus.Tests
             using (var form = new HostForm(config, new AppCommandLineParam()))
             {
                 form.ReloadParameters();
-                using (Host.Unattended<ParamForm>(dialog =>
+                using (new Modals(dialog =>
                 {
-                    TreeItem time = Host.Get<TreeControl>(dialog, "lstParams").Root.Child;
+                    TreeControl tree = Host.Get<TreeControl>(dialog, "lstParams");
+                    TreeItem time = tree.Root.Child;
                     time.Child.NextNode.Hidden = true;
                     time.AddLast(time.NextNode);
+                    // A new folder may be dropped beside another folder, not into it; deleted while empty.
+                    Host.Call(dialog, "AddFolder_Click", null, EventArgs.Empty);
+                    int top = Enumerable.Range(0, tree.Height).First(y => tree.GetItem(40, y) == time);
+                    Func<int, DragDropEffects> dropOnTime = offset =>
+                    {
+                        Point point = tree.PointToScreen(new Point(40, top + offset));
+                        var drag = new DragEventArgs(new DataObject(typeof(TreeItem).FullName, tree.CurrentNode), 0, point.X, point.Y, DragDropEffects.Move, DragDropEffects.None);
+                        Host.Call(tree, "OnDragOver", drag);
+                        return drag.Effect;
+                    };
+                    Assert.Equal(DragDropEffects.Move, dropOnTime(2));
+                    Assert.Equal(DragDropEffects.None, dropOnTime(tree.RowSize / 2));
+                    Host.Call(dialog, "DelBtn_Click", null, EventArgs.Empty);
                     Host.Call(dialog, "btnSave_Click", null, EventArgs.Empty);
                     dialog.Close();
-                }))
+                }, box => box.DialogResult = DialogResult.Yes))
                     Host.Call(form, "RibbonStatus_Click", null, EventArgs.Empty);
             }
             Assert.Equal("Year Region", string.Join(" ", config.Parameters.Select(p => p.Name)));
@@ -53,6 +68,7 @@ namespace ReportingPlus.Tests
             XmlNode parameters = Saved(folder).SelectSingleNode("//Parameters");
             Assert.Equal("Year Region", string.Join(" ", parameters.SelectNodes("Folder[@Description='Time']/Parameter/@Name").Cast<XmlNode>().Select(n => n.Value)));
             Assert.Equal(2, parameters.SelectNodes(".//Parameter").Count);
+            Assert.Equal(1, parameters.SelectNodes("Folder").Count);
             Assert.Equal("N;North\nS;South", parameters.SelectSingleNode(".//Parameter[@Name='Region']").InnerText);
         }
 
@@ -73,6 +89,20 @@ namespace ReportingPlus.Tests
             Assert.Equal("DSN=Shop;Trusted_Connection=yes;", saved.Server);
             Assert.Null(saved.User);
             Assert.Equal("'", ((XmlElement)Saved(folder).SelectSingleNode("//String")).GetAttribute("Prefix"));
+            // With a database login the user is kept when the settings are opened and confirmed again.
+            for (int round = 0; round < 2; round++)
+                using (var dialog = new DBConfig(Host.Config(folder).Connection))
+                {
+                    var panel = Host.Get<DataBaseConfig>(dialog, "dbConfig");
+                    if (round == 0)
+                    {
+                        Host.Get<ComboBox>(panel, "cmbAuthentication").SelectedIndex = 1;
+                        Host.Get<TextBox>(panel, "txtUser").Text = "bob";
+                    }
+                    using (Host.Unattended<Form>())
+                        Host.Call(dialog, "btnOK_Click", null, EventArgs.Empty);
+                }
+            Assert.Equal("bob", Host.Config(folder).Connection.User);
         }
 
         [Fact]
@@ -100,6 +130,9 @@ namespace ReportingPlus.Tests
             Assert.Equal("mailer", reread.MailUser);
             Assert.Equal("s3cret", reread.MailPassword);
             Assert.Equal("2525", reread.MailPort);
+            // A caller may leave out the optional user and password.
+            using (Host.Unattended<MailSettings>(dialog => dialog.DialogResult = DialogResult.OK))
+                Assert.Null(MailSettings.Show(new[] { "127.0.0.1", "25", "", "", "0" })[5]);
         }
 
         [Fact]

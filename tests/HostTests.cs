@@ -137,6 +137,10 @@ namespace ReportingPlus.Tests
             Assert.NotEqual("pw", stored);
             Assert.Equal("pw", ConnectionConfig.Cipher.Decrypt(stored));
             Assert.Equal(0, Host.Config(folder).Connection.UnsecureFlag);
+            // The salt comes from the clock's millisecond; the one drawn at 507 ("OODT") gives a key
+            // whose last byte is zero.
+            while (DateTime.UtcNow.Millisecond != 507) { }
+            Assert.Equal("pw", ConnectionConfig.Cipher.Decrypt(ConnectionConfig.Cipher.Encrypt("pw")));
         }
 
         [Fact]
@@ -148,7 +152,10 @@ namespace ReportingPlus.Tests
             Directory.CreateDirectory(Path.Combine(folder, "Documents", "Finance"));
             File.WriteAllText(Path.Combine(folder, "Documents", "Finance", "notes.txt"), "x");
             File.WriteAllText(Path.Combine(folder, "Documents", "Agenda.txt"), "x");
-            using (var form = new HostForm(Host.Config(folder), new AppCommandLineParam()))
+            // A type other than report, cube, PDF or Excel, with no name or description.
+            Host.Doc(Path.Combine(folder, "Solutions", "Finance", "chart.i3egl"), "", "", 12, "");
+            AppConfig config = Host.Config(folder);
+            using (var form = new HostForm(config, new AppCommandLineParam()))
             {
                 TreeItem root = Host.Tree(form).Root;
                 Assert.Equal(new[] { "Finance", "Agenda", "Saved" }, new[] { root.Child.Text, root.Child.NextNode.Text, root.Child.NextNode.NextNode.Text });
@@ -162,6 +169,13 @@ namespace ReportingPlus.Tests
                 Assert.True(saved.ContainsData);
                 Assert.Null(saved.Parameters);
                 Assert.Equal(5, saved.ImageIndex);
+                SolutionItem chart = Host.Item(root, "chart");
+                Assert.Equal(3, chart.ImageIndex);
+                Assert.Equal("Report", chart.Description);
+                // The solutions folder removed while the window is open.
+                Directory.Delete(Path.Combine(folder, "Solutions"), true);
+                form.ReloadParameters();
+                Assert.Equal("Month Region", string.Join(" ", config.Parameters.Select(p => p.Name)));
             }
         }
 

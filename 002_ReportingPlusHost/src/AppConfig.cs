@@ -78,9 +78,8 @@ namespace ReportingPlusHost
 				if(fullLoad)
 					HasWriteAccess = HelperLibrary.HasWriteAccess(configFile);
 
-				var xml = new XmlTextReader(new StreamReader(configFile, Encoding.UTF8));
-				ReadXml(xml);
-				xml.Close();
+				using(var xml = new XmlTextReader(new StreamReader(configFile, Encoding.UTF8)))
+					ReadXml(xml);
 				IsConfigOK = true;
 
 				if(fullLoad)

@@ -298,7 +298,8 @@ namespace ReportingPlusHost
 				using(var ms = new MemoryStream())
 				using(var aes = new RijndaelManaged())
 				{
-					var key = new Rfc2898DeriveBytes(passwordBytes, salt, passwordBytes[passwordBytes.Length - 1]);
+					// A zero last byte would give no iterations, so it counts as one.
+					var key = new Rfc2898DeriveBytes(passwordBytes, salt, Math.Max(1, (int)passwordBytes[passwordBytes.Length - 1]));
 
 					aes.KeySize = 256;
 					aes.BlockSize = 128;

@@ -15,9 +15,10 @@ namespace ReportingPlusHost
 		{
 			if(File.Exists(connectionPool))
 			{
+				XmlTextReader xml = null;
 				try
 				{
-					var xml = new XmlTextReader(new StreamReader(connectionPool, Encoding.UTF8));
+					xml = new XmlTextReader(new StreamReader(connectionPool, Encoding.UTF8));
 
 					while(xml.Read())
 					{
@@ -28,11 +29,14 @@ namespace ReportingPlusHost
 							Pool.Add(config);
 						}
 					}
-
-					xml.Close();
 				}
 				catch
 				{
+				}
+				finally
+				{
+					if(xml != null)
+						xml.Close();
 				}
 			}
 		}

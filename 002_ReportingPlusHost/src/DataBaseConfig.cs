@@ -213,7 +213,8 @@ namespace ReportingPlusHost
 						cmbODBC.Text = parts[++i];
 						break;
 					case "DBQ":
-						txtOptions.Text = parts[++i];
+						// Without a DSN the path is the whole options box; beside a DSN it is one option.
+						txtOptions.Text = cmbODBC.Text.Length > 0 ? txtOptions.Text + "DBQ=" + parts[++i] + ";" : parts[++i];
 						break;
 					// Trusted_Connection, UID and PWD are dropped with their values because
 					// CreateConnectString writes them again from the login combo. Keeping them
@@ -238,6 +239,7 @@ namespace ReportingPlusHost
 			// The login mode is taken from whether config.User is null, not from the
 			// Trusted_Connection token. ApplyToConfig stores null only for the first mode.
 			cmbAuthentication.SelectedIndex = config.User == null ? 0 : 1;
+			txtUser.Text = config.User;
 			chxDBAuthentic_CheckedChanged(null, null);
 
 			strPref.Text = config.StringPrefix;
@@ -517,7 +519,7 @@ namespace ReportingPlusHost
 			// The SAP server string is positional: 0 server, 1 number, 2 id, 3 client, 4 language,
 			// 5 user, 6 password, 7 type index, 8 RFC, 9 router, 10 options. Fields 5 and 6 hold
 			// placeholders and are not read back.
-			string[] parts = config.Server.Split(';');
+			string[] parts = config.Server.Split(new char[] { ';' }, 11);
 			if (parts.Length > 0)
 			{
 				txtServer.Text = parts[0];

@@ -126,7 +126,7 @@ namespace ReportingPlusHost
             var currentDir = Environment.CurrentDirectory + "\\";
             // A path starting with ".\" is turned into an absolute one for the file dialog, and a
             // chosen file under the current directory is written back in that relative form.
-            fileName = fileName.Replace(".\\", currentDir);
+            if (fileName.StartsWith(".\\")) fileName = currentDir + fileName.Substring(2);
             var dlg = new OpenFileDialog()
             {
                 RestoreDirectory = true,

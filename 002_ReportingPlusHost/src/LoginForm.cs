@@ -96,7 +96,10 @@ namespace ReportingPlusHost
         {
             LoginForm form = new LoginForm(appConfig);
             if (form.ShowDialog() != DialogResult.OK)
+            {
+                form.Dispose();
                 return false;
+            }
 
             appConfig.Connection.User = (form.Controls[0] as DataEditor).InternalEditor.Text;
             appConfig.Connection.Password = (form.Controls[1] as DataEditor).InternalEditor.Text;

@@ -137,7 +137,9 @@ namespace ReportingPlusHost
                         smtp.Credentials = new NetworkCredential(this.txtUser.InternalEditor.Text, txtPwd.InternalEditor.Text);
                     }
                 }
-                smtp.Send(message);
+                using (message)
+                using (smtp)
+                    smtp.Send(message);
 
                 MessageBox.Show(InForum.Resources.Text.GetLocal(asm, "mTestFinal"), "Info", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
@@ -171,8 +173,10 @@ namespace ReportingPlusHost
 
             if (modal.ShowDialog() == DialogResult.OK)
             {
-                // The array is changed in place and returned; on OK it must have at least seven
-                // entries.
+                // The array is filled in and returned; one without the optional user and password is
+                // first copied into seven entries.
+                if (smtpParams.Length < 7)
+                    Array.Resize(ref smtpParams, 7);
                 smtpParams[0] = modal.txtSerwer.InternalEditor.Text;
                 smtpParams[1] = modal.txtPort.InternalEditor.Text;
                 smtpParams[2] = modal.txtFrom.InternalEditor.Text;

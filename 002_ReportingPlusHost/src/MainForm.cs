@@ -388,10 +388,10 @@ namespace ReportingPlusHost
             var procStartedFromButton = sender as Process;
             if (procStartedFromButton == null)
                 return;
-            // Looks for the end of a task file path followed by another quoted argument. The 9
-            // used below is the length of the text searched for. For example, "/execute
-            // \"x.i3skgl\" \"T\"" finds the text at position 10 and takes the substring from 19.
-            // When the text is not found, pos falls back to 0, so the substring starts at 9.
+            // Looks for the end of the task file path followed by the quoted task name that
+            // RunTask passes. The 9 skips the searched text but its last quote, so the name keeps
+            // its quotes: "/execute \"x.i3skgl\" \"T\"" finds the text at position 11 and gives
+            // "\"T\"". When the text is not found, pos falls back to 0, so the substring starts at 9.
             var pos = procStartedFromButton.StartInfo.Arguments.IndexOf(".i3skgl\" \"", StringComparison.Ordinal);
             if (pos < 0)
                 pos = 0;
@@ -972,7 +972,8 @@ namespace ReportingPlusHost
             if (solutionParams.Count > 0)
             {
                 var localParams = new Dictionary<string, ParameterConfig>();
-                ReadConfigs(new DirectoryInfo(config.Solutions), localParams);
+                if (Directory.Exists(config.Solutions))
+                    ReadConfigs(new DirectoryInfo(config.Solutions), localParams);
                 foreach (var solution in localParams)
                 {
                     if (solutionParams.Contains(solution.Key))

@@ -316,7 +316,7 @@ namespace ReportingPlusHost
 
 				// Each child is moved out of the folder and its Folder cleared before the folder
 				// is removed, so deleting a folder never deletes its parameters.
-				var curChild = lstParams.CurrentNode.Child.LastNode;
+				var curChild = lstParams.CurrentNode.Child == null ? null : lstParams.CurrentNode.Child.LastNode;
 				while (curChild != null)
 				{
 					ParameterItem it = curChild as ParameterItem;
@@ -416,7 +416,7 @@ namespace ReportingPlusHost
 		protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
 		{
 			int mod = 0;
-			// Only direct children of the root are inspected here.
+			// NextSibling walks the whole tree, so parameters inside folders are inspected too.
 			for (TreeItem it = lstParams.Root.Child; it != null; it=it.NextSibling)
 			{
 				ParameterItem it1 = it as ParameterItem;
@@ -462,8 +462,8 @@ namespace ReportingPlusHost
 				return;
 			}
 
-			// A folder dropped on another folder is refused unless the drop method is Children.
-			if (CurrentNode.ImageIndex > 0 && DragDropMethod != InternalDropResult.Children && item.ImageIndex > 0)
+			// A folder dropped into another folder (drop method Children) is refused.
+			if (CurrentNode.ImageIndex > 0 && DragDropMethod == InternalDropResult.Children && item.ImageIndex > 0)
 			{
 				e.Effect = DragDropEffects.None;
 				return;

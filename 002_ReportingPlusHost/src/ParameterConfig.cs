@@ -239,7 +239,7 @@ namespace ReportingPlusHost
                         case 8:
                             // A leading '=' marks a date expression that is passed through without
                             // parsing.
-                            if (Value.Length > 0 && Value[0] == '=')
+                            if (!string.IsNullOrEmpty(Value) && Value[0] == '=')
                             {
                                 txt = Value;
                             }

@@ -387,6 +387,9 @@ namespace ReportingPlusHost
                 }
             }
             SuspendLayout();
+            // The old editors and folder headers are released; the scroll bar is kept.
+            for (int i = Controls.Count - 1; i >= 0; i--)
+                if (Controls[i] != scroll) Controls[i].Dispose();
             Controls.Clear();
             lblInfo = new Label() { Text = txtInfo, ForeColor = Color.DimGray, Visible = false, TextAlign = ContentAlignment.MiddleCenter };
             Controls.Add(lblInfo);
@@ -429,9 +432,8 @@ namespace ReportingPlusHost
             ExternalDataSpace dataSpaces = null;
             if (File.Exists(config.ParameterData))
             {
-                var ms = new FileStream(config.ParameterData, FileMode.Open, FileAccess.Read);
-                dataSpaces = new ExternalDataSpace(ms);
-                ms.Close();
+                using (var ms = new FileStream(config.ParameterData, FileMode.Open, FileAccess.Read))
+                    dataSpaces = new ExternalDataSpace(ms);
             }
 
             var hasSources = 0;

@@ -424,12 +424,12 @@ namespace ReportingPlusHost
 			string []wordArray = dim.Caption;
 			string mask = txtEdit.Text;
 
-			// Wildcards become a regex: dots are escaped first so they stay literal, then ?
+			// Wildcards become a regex: the text is escaped first so it stays literal, then ?
 			// matches one character and * any run, anchored to the whole caption.
 			if (mask.Contains ("*") || mask.Contains ("?")) {
-				if (mask.Contains (".")) mask = mask.Replace (".", "\\.");
-				mask = mask.Replace ("?", ".");
-				mask = mask.Replace ("*", ".*");
+				mask = System.Text.RegularExpressions.Regex.Escape (mask);
+				mask = mask.Replace ("\\?", ".");
+				mask = mask.Replace ("\\*", ".*");
 
 				System.Text.RegularExpressions.Regex rx = new System.Text.RegularExpressions.Regex ("^" + mask + "$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 				// In single-choice mode the old choice is cleared before the search; if nothing
@@ -505,12 +505,12 @@ namespace ReportingPlusHost
 		{
 			base.OnMouseDown(e);
 
-			// The first row band is the filter line, so row -1 is a click there; on its right mask
-			// the left half selects matches and the right half clears them.
+			// The first row band is the filter line, so row -1 is a click there; on its right mask,
+			// drawn in multi-choice only, the left half selects matches and the right half clears them.
 			int index = e.Y / rowSize - 1;
 			if (index < 0) {
 				int xDelta = e.X - (Width - MaskRightSize.Width);
-				if (xDelta >= 0) {
+				if (xDelta >= 0 && relatedControl.Parameter.InputMethod == 1) {
 					ApplyMask (xDelta < BITMAP_SIZE? 0 : 1);
 					Refresh ();
 				}

@@ -144,8 +144,8 @@ namespace ReportingPlusHost
             ContainsData = document.IndexOf("<Source ", limit) < 0;
             // Get the icon to be placed with the item
             string imageIndex = GetValue(document, "DocumentType=", limit);
-            // Maps the stored DocumentType code onto the local image index. Other codes are kept
-            // as they are and are later used as an index into DocumentNames.
+            // Maps the stored DocumentType code onto the local image index. Other codes are shown
+            // as reports.
             if (imageIndex != null && int.TryParse(imageIndex, out this.ImageIndex))
             {
                 switch (this.ImageIndex)
@@ -166,6 +166,9 @@ namespace ReportingPlusHost
                         //pdf
                         this.ImageExpandedIndex = this.ImageIndex = 5;
                         break;
+                    default:
+                        this.ImageExpandedIndex = this.ImageIndex = 3;
+                        break;
                 }
             }
             // Get the proper text & description
@@ -185,8 +188,7 @@ namespace ReportingPlusHost
             {
                 GetParameters(document);
             }
-            // Must come after the image index is fixed; an unmapped large DocumentType would index
-            // past the list.
+            // Must come after the image index is fixed.
             if (string.IsNullOrEmpty(Description))
             {
                 Description = DocumentNames[this.ImageIndex];
@@ -224,7 +226,7 @@ namespace ReportingPlusHost
                     {
                         break;
                     }
-                    int reference = documentContent.IndexOf("Reference=", end, 20);
+                    int reference = documentContent.IndexOf("Reference=", end, Math.Min(20, documentContent.Length - end));
                     if (reference >= 0)
                     {
                         // reference+11 is the first character after Reference=" (10 + 1 for the
