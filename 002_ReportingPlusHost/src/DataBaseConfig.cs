@@ -162,6 +162,8 @@ namespace ReportingPlusHost
 					{
 						list.Add(sn);
 					}
+					if (key != null)
+						key.Close();
 				}
 				ODBCINI.Close();
 			}

@@ -1272,11 +1272,10 @@ namespace ReportingPlusHost
                         // unchanged.
                         if (!solution.ContainsData || enforceType > 0) // wymagany parsing dokumentu gdy zamiana typu
                         {
-                            var reader = new FileStream(docPath, FileMode.Open, FileAccess.Read);
-                            document = new ExternalFormatedDocument(reader);
+                            using (var reader = new FileStream(docPath, FileMode.Open, FileAccess.Read))
+                                document = new ExternalFormatedDocument(reader);
                             if (string.IsNullOrEmpty(document.Name))
                                 document.Name = solution.Text;
-                            reader.Close();
                         }
                         if (!solution.ContainsData) // wymagana zamiana parametrów dokumentu
                             ChangeDocument(document);

@@ -143,9 +143,9 @@ namespace ReportingPlusHost
 
 		private void context_Opening(object sender, System.ComponentModel.CancelEventArgs e)
 		{
-			// Enables the menu entries at index 1 and 2 only when a node is selected and that node
-			// is not hidden.
-			lstParams.ContextMenuStrip.Items[2].Enabled = lstParams.ContextMenuStrip.Items[1].Enabled = lstParams.CurrentNode != null && !lstParams.CurrentNode.Hidden;
+			// Enables Edit and Delete (index 3 and 4) only when a node is selected and that node is
+			// not hidden.
+			lstParams.ContextMenuStrip.Items[4].Enabled = lstParams.ContextMenuStrip.Items[3].Enabled = lstParams.CurrentNode != null && !lstParams.CurrentNode.Hidden;
 		}
 
 		private void btnSave_Click(object sender, EventArgs e)
@@ -564,6 +564,7 @@ namespace ReportingPlusHost
 				if (form.ShowDialog() == DialogResult.OK)
 					item.Text = form.txtDescription.Text;
 
+				form.txtDescription.Font.Dispose();
 				form.Dispose();
 			}
 		}

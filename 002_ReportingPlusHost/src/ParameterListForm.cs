@@ -217,6 +217,8 @@ namespace ReportingPlusHost
 		{
  			 if (disposing) {
 							vScroll.Scroll -= eventVScroll;
+							txtFormat.Dispose ();
+							Font.Dispose ();
 
 				// Refreshes the owning edit's text from the parameter once the popup goes away, so
 				// selections made in the list appear there.

@@ -11,6 +11,9 @@ namespace ReportingPlusHost
         [DllImport("shell32.dll", EntryPoint = "ExtractAssociatedIcon", CharSet = CharSet.Auto)]
         private static extern IntPtr ExtractAssociatedIcon(IntPtr hInst, StringBuilder lpIconPath, out ushort lpiIcon);
 
+        [DllImport("user32.dll")]
+        private static extern bool DestroyIcon(IntPtr hIcon);
+
         /// <summary>
         /// Never throws; returns an empty 16x16 bitmap when the shell call fails.
         /// </summary>
@@ -20,7 +23,16 @@ namespace ReportingPlusHost
             {
                 ushort iconIndex;
                 StringBuilder sb = new StringBuilder(filePath);
-                return System.Drawing.Icon.FromHandle(ExtractAssociatedIcon(IntPtr.Zero, sb, out iconIndex)).ToBitmap();
+                IntPtr handle = ExtractAssociatedIcon(IntPtr.Zero, sb, out iconIndex);
+                try
+                {
+                    return System.Drawing.Icon.FromHandle(handle).ToBitmap();
+                }
+                finally
+                {
+                    // The bitmap is a copy, so the shell's icon handle is released here.
+                    DestroyIcon(handle);
+                }
             }
             catch
             {
