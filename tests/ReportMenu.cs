@@ -196,13 +196,12 @@ namespace ReportingPlus.Tests
             string file = Docs.Write(Run.NewFolder(), "Fruit", "T-menu");
             File.WriteAllText(file, File.ReadAllText(file).Replace("<Space Kind=\"Measure\"", "<Space Kind=\"Dimension\" Name=\"Region\" Identity=\"Id\" Description=\"Name\">" +
                 "<Source Type=\"1\" Connection=\"Id,0&#xA;Name,0\"><Data>North;Northern\nSouth;Southern</Data></Source></Space>\n<Space Kind=\"Measure\""));
-            Func<Form, string, object> field = (tool, name) => typeof(AnonymiseTool).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tool);
             using (MainForm form = Window.Open(file))
             {
                 using (new Modals(tool =>
                 {
-                    ((TextBox)field(tool, "patern")).Text = "X0*";
-                    ((Button)field(tool, "action")).PerformClick();
+                    Host.Get<TextBox>(tool, "patern").Text = "X0*";
+                    Host.Get<Button>(tool, "action").PerformClick();
                 }))
                     Window.Item(form, 0, 11).PerformClick();
                 Assert.Equal(new[] { "(undefined)", "Xo******", "Xo******" }, Window.Report(form).CloneDataSpace().GetDimension("Region").Caption);
@@ -212,10 +211,10 @@ namespace ReportingPlus.Tests
             {
                 using (new Modals(tool =>
                 {
-                    ((RadioButton)field(tool, "colRadio")).Checked = true;
-                    ((ComboBox)field(tool, "columns")).SelectedIndex = 1;
-                    ((TextBox)field(tool, "patern")).Text = "X0*";
-                    ((Button)field(tool, "action")).PerformClick();
+                    Host.Get<RadioButton>(tool, "colRadio").Checked = true;
+                    Host.Get<ComboBox>(tool, "columns").SelectedIndex = 1;
+                    Host.Get<TextBox>(tool, "patern").Text = "X0*";
+                    Host.Get<Button>(tool, "action").PerformClick();
                 }))
                     Window.Item(form, 0, 11).PerformClick();
                 Assert.Equal(new[] { "Xp****", "Xe***", "Xl***" }, Window.Report(form).CloneDataSpace().Measures[0].Columns[1].stringData);
