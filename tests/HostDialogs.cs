@@ -108,7 +108,8 @@ namespace ReportingPlus.Tests
         [Fact]
         public void MailSettingsAreSavedWithUserAndPasswordEncrypted()
         {
-            string folder = Host.Repository("<Connection Type=\"5\" Server=\"\" />\n<Smtp Server=\"127.0.0.1\" Port=\"2525\" SSL=\"0\" From=\"rp@example.org\" To=\"boss@example.org\" />");
+            // An empty Parameters element before the mail settings.
+            string folder = Host.Repository("<Connection Type=\"5\" Server=\"\" />\n<Parameters />\n<Smtp Server=\"127.0.0.1\" Port=\"2525\" SSL=\"0\" From=\"rp@example.org\" To=\"boss@example.org\" />");
             AppConfig config = Host.Config(folder);
             using (var form = new HostForm(config, new AppCommandLineParam()))
             {

@@ -212,7 +212,7 @@ namespace ReportingPlus.Tests
                 "<Folder Description=\"F1\">\n<Parameter Name=\"A\" Type=\"0\" />\n</Folder>\n<Folder Description=\"F2\">\n<Parameter Name=\"B\" Type=\"0\" />\n</Folder>\n" +
                 "<Folder Description=\"F1\">\n<Parameter Name=\"C\" Type=\"0\" />\n</Folder>");
             Host.Doc(Path.Combine(folder, "Solutions", "Sub", "doc.i3egl"), "Doc", "<Parameter Name=\"A\" /><Parameter Name=\"X\" /><Parameter Name=\"Y\" />");
-            File.WriteAllText(Path.Combine(folder, "Solutions", "Sub", "local.config"), "<configuration>\n<applicationSettings>\n<Parameters>\n" +
+            File.WriteAllText(Path.Combine(folder, "Solutions", "Sub", "local.config"), "<configuration>\n<applicationSettings>\n<Parameters>\n<Folder Description=\"Empty\" />\n" +
                 "<Parameter Name=\"X\" Description=\"From the solution\" Type=\"7\" />\n</Parameters>\n</applicationSettings>\n</configuration>\n");
             AppConfig config = Host.Config(folder);
             using (var form = new HostForm(config, new AppCommandLineParam()))
@@ -223,6 +223,7 @@ namespace ReportingPlus.Tests
                 ParameterConfig x = config.Parameters[3];
                 Assert.Equal("From the solution", x.Description);
                 Assert.Equal(7, x.DataType);
+                Assert.Null(x.Folder);
                 Assert.Equal(ParameterFlag.NEW, x.IsChanged & ParameterFlag.NEW);
                 Assert.Equal("Y", config.Parameters[4].Description);
                 Assert.Equal(new[] { 1, 0, 0, 1, 1 }, config.Parameters.Select(p => p.UsedBy));

@@ -142,34 +142,34 @@ namespace ReportingPlusHost
 					switch(xml.Name)
 					{
 						case XML_APPNAME:
-							AppName = xml.ReadInnerXml();
+							AppName = xml.ReadString();
 							break;
 						case XML_VENDORNAME:
-							VendorName = xml.ReadInnerXml();
+							VendorName = xml.ReadString();
 							break;
 						case XML_REPORTINGPLUS:
-							ReportingPlus = xml.ReadInnerXml();
+							ReportingPlus = xml.ReadString();
 							break;
 						case XML_SOLUTIONS:
-							Solutions = xml.ReadInnerXml();
+							Solutions = xml.ReadString();
 							break;
 						case XML_DOCUMENTS:
-							Documents = xml.ReadInnerXml();
+							Documents = xml.ReadString();
 							break;
 						case XML_LANGUAGE:
-							Language = xml.ReadInnerXml();
+							Language = xml.ReadString();
 							break;
 						case XML_CHECKVERSION:
-							CheckVersion = xml.ReadInnerXml();
+							CheckVersion = xml.ReadString();
 							break;
 						case XML_DATE_SHOW:
-							DatePersentationSettings = xml.ReadInnerXml();
+							DatePersentationSettings = xml.ReadString();
 							break;
 						case XML_TEMPLATES:
-							Templates = xml.ReadInnerXml();
+							Templates = xml.ReadString();
 							break;
 						case XML_WORKING:
-							WorkingFolder = xml.ReadInnerXml();
+							WorkingFolder = xml.ReadString();
 							break;
 						case XML_CONNECTION:
 							if(Connection != null)
@@ -179,7 +179,7 @@ namespace ReportingPlusHost
 							ReadSmtp(xml);
 							break;
 						case XML_MACRO:
-							MacroApply = xml.ReadInnerXml();
+							MacroApply = xml.ReadString();
 							break;
 						case XML_STRING:
 							if(Connection != null)
@@ -206,10 +206,11 @@ namespace ReportingPlusHost
 
 							break;
 						case XML_PARAMETER_DATA:
-							ParameterData = xml.ReadInnerXml();
+							ParameterData = xml.ReadString();
 							break;
 						case XML_PARAMETERS:
-							ReadParameters(xml);
+							if(!xml.IsEmptyElement)
+								ReadParameters(xml);
 							break;
 					}
 				}
@@ -301,7 +302,7 @@ namespace ReportingPlusHost
 					}
 
 					if(xml.Name == "Folder")
-						folder = xml.GetAttribute("Description");
+						folder = xml.IsEmptyElement ? null : xml.GetAttribute("Description");
 				}
 				else if(xml.Name == XML_PARAMETERS)
 					break;

@@ -1,6 +1,8 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using System.Windows.Forms;
 using System.Xml;
 
 namespace ReportingPlusHost
@@ -30,8 +32,9 @@ namespace ReportingPlusHost
 						}
 					}
 				}
-				catch
+				catch(Exception ex)
 				{
+					MessageBox.Show(ex.Message, ex.Source, MessageBoxButtons.OK, MessageBoxIcon.Warning);
 				}
 				finally
 				{

@@ -683,25 +683,28 @@ namespace ReportingPlusHost
             }
             else if (e.Data.GetDataPresent(DROP_TYPE_STREAM))
             {
+                string tempName = null;
                 try
                 {
                     // Dragged file contents (for example, from a mail attachment) have no path on
                     // disk. They are written to a temporary file so they can be extracted like a
                     // normal drop.
-                    var tempName = Path.GetTempFileName();
+                    tempName = Path.GetTempFileName();
                     var stream = e.Data.GetData(DROP_TYPE_STREAM) as MemoryStream;
-                    var streamFile = File.OpenWrite(tempName);
                     var bytes = stream.ToArray();
-
-                    streamFile.Write(bytes, 0, bytes.Length);
-                    streamFile.Close();
+                    using (var streamFile = File.OpenWrite(tempName))
+                        streamFile.Write(bytes, 0, bytes.Length);
 
                     DecompressionPlacement(tempName);
-
-                    File.Delete(tempName);
                 }
-                catch
+                catch (Exception error)
                 {
+                    MessageBox.Show(error.Message, error.Source, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                }
+                finally
+                {
+                    if (tempName != null)
+                        File.Delete(tempName);
                 }
 
             }
