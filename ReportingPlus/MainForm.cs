@@ -55,13 +55,13 @@ item.DropDownItems.Add(new ToolStripSeparator());
 ToolStripMenuItem documentItem=new ToolStripMenuItem();
 item.DropDownItems.Add(documentItem);
 item.DropDownItems.Add(new ToolStripSeparator());
-documentItem.DropDownItems.Add(new ToolStripMenuItem(InForum.Resources.Text.GetLocal(assembly,"GRDoc10")){Tag=10});
-documentItem.DropDownItems.Add(new ToolStripMenuItem(InForum.Resources.Text.GetLocal(assembly,"GRDoc11")){Tag=11});
+documentItem.DropDownItems.Add(new ToolStripMenuItem(InForum.Resources.Text.GetLocal(assembly,"GRDoc10")){Tag=(int)ExternalFormatedDocument.DocumentType.Report});
+documentItem.DropDownItems.Add(new ToolStripMenuItem(InForum.Resources.Text.GetLocal(assembly,"GRDoc11")){Tag=(int)ExternalFormatedDocument.DocumentType.Cube});
 documentItem.DropDownItems.Add(new ToolStripMenuItem(InForum.Resources.Text.GetLocal(assembly,"GRDoc16")){Tag=16});
 documentItem.DropDownItems.Add(new ToolStripMenuItem(InForum.Resources.Text.GetLocal(assembly,"GRDoc4")){Tag=4});
 // Only the four output format entries just added get the click handler; their Tag is the document
 // type passed to CloneInputDocument.
-for(int index=0;index<4;index++){documentItem.DropDownItems[index].Click+=new EventHandler(MainForm_Click);}
+for(int index=0;index<4;index++){documentItem.DropDownItems[index].Click+=new EventHandler(documentItem_Click);}
 ToolStripMenuItem saveItem=new ToolStripMenuItem();
 saveItem.Click+=new EventHandler(saveItem_Click);
 item.DropDownItems.Add(saveItem);
@@ -78,7 +78,7 @@ itemAnonymize.Click+=new EventHandler(anonymiseData_Click);
 item.DropDownItems.Add(itemAnonymize);
 item.DropDownItems.Add(new ToolStripSeparator());
 ToolStripMenuItem itemExit=new ToolStripMenuItem();
-itemExit.Click+=new EventHandler(item_Click);
+itemExit.Click+=new EventHandler(itemExit_Click);
 item.DropDownItems.Add(itemExit);}
 ToolStripMenuItem helpItems=new ToolStripMenuItem();
 ToolStripMenuItem itemLang=new ToolStripMenuItem();
@@ -171,14 +171,14 @@ itemLang.DropDownItems.Add(item);}}
 void file_DropDownOpening(object sender,EventArgs e){
 ThreadedControl current=GetCurrentDocument(true);
 if(current==null)return;
-bool flag=current.SaveToRepository;
+bool saveToRepository=current.SaveToRepository;
 // The Tag of the additions item caches the last state shown: null when saving to the repository,
 // an empty string otherwise. The reference comparison below only changes visibility when that
 // state flips.
-object obj=flag ? (object)null : (object)string.Empty;
+object state=saveToRepository ? null : (object)string.Empty;
 ToolStripItemCollection fileItems=(mainMenu.Items[0] as ToolStripMenuItem).DropDownItems;
 // Index 10 is the separator after the additions item, so it is shown or hidden together with it.
-if(fileItems[9].Tag!=obj){fileItems[9].Visible=flag;fileItems[9].Tag=obj;;fileItems[10].Visible=flag;}}
+if(fileItems[9].Tag!=state){fileItems[9].Visible=saveToRepository;fileItems[9].Tag=state;fileItems[10].Visible=saveToRepository;}}
 
 void itemAdditions_Click(object sender,EventArgs e){
 ThreadedControl td=GetCurrentDocument(true);
@@ -233,7 +233,7 @@ activeControl.Save(dialog.FileName);}
 void openItem_Click(object sender,EventArgs e) {OpenFileDialog dialog=new OpenFileDialog();
 dialog.DefaultExt=APP_EXTENSION_SHORTCUT;dialog.Filter=APP_EXTENSION_DESCRIPTION;dialog.AddExtension=true;if(dialog.ShowDialog()==DialogResult.OK){LoadDocument(dialog.FileName,ReportingPlus.Properties.Settings.Default.RDLTemplate);if(mainTab.Tabs.Count>0){mainTab.ActiveTab=mainTab.Tabs[mainTab.Tabs.Count-1];}mainTab.Visible=mainTab.Tabs.Count>1;}}
 
-void MainForm_Click(object sender,EventArgs e) {
+void documentItem_Click(object sender,EventArgs e) {
 ToolStripItem tsi=sender as ToolStripItem;
 if(e!=null && tsi!=null && tsi.Tag!=null){
 ThreadedControl tc=GetCurrentDocument(true);
@@ -250,7 +250,7 @@ mainTab.Visible=true;
 mainTab.SetActiveTabByIndex(mainTab.Tabs.Count-1);
 mainTab.Refresh();
 SetAppTitle();
-control.StartLoadig();
+control.StartLoading();
 timer.Start();}}}
 
 void mainTemplates_DropDownItemClicked(object sender,ToolStripItemClickedEventArgs e){
@@ -272,7 +272,7 @@ fileDescription.Sort(delegate(KeyValuePair<string,string>pair1,KeyValuePair<stri
 foreach(KeyValuePair<string, string>pair in fileDescription){ToolStripMenuItem tsi=new ToolStripMenuItem(pair.Value);tsi.Tag=pair.Key;if(string.Compare(pair.Key,defFile,StringComparison.OrdinalIgnoreCase)==0){tsi.Font=boldFont;}mainTemplates.DropDownItems.Add(tsi);}}}
 if(mainTemplates.DropDownItems.Count==0)mainTemplates.DropDownItems.Add(new ToolStripMenuItem("(empty)"));}
 
-void item_Click(object sender,EventArgs e){Close();}
+void itemExit_Click(object sender,EventArgs e){Close();}
 
 void mainTab_OnSelectedTab(TabPageItem tab){
 if(tab==null)return;
@@ -280,9 +280,9 @@ ThreadedControl tc=tab.Page as ThreadedControl;
 if(tc!=null){ToolStripItemCollection fileItems=(mainMenu.Items[0] as ToolStripMenuItem).DropDownItems;
 // Templates, grouping and totals (entries 0 to 2) are only usable for type 10 documents that do
 // not force RDL.
-bool isRDL=tc.Document.DoumentType==10 && tc.Document.ForceRDL==0;
+bool isRDL=tc.Document.DoumentType==(int)ExternalFormatedDocument.DocumentType.Report && tc.Document.ForceRDL==0;
 for(int index=0;index<3;index++)fileItems[index].Enabled=isRDL;
-fileItems[9].Enabled=tc.Document.DoumentType==11;
+fileItems[9].Enabled=tc.Document.DoumentType==(int)ExternalFormatedDocument.DocumentType.Cube;
 // Switching tabs loads the shared static grouping and totals from the selected document, so the
 // bold marks in those submenus follow the active report.
 SummaryType=tc.Document.Summary;
@@ -344,7 +344,7 @@ control.BringToFront();
 // "GRDoc11", the same keys as the output format entries.
 mainTab.Tabs.Add(new TabPageItem(doc.Name + " (" + InForum.Resources.Text.GetLocal(Assembly.GetExecutingAssembly(),"GRDoc" + doc.DoumentType.ToString()) + ")",control));
 SetAppTitle();
-control.StartLoadig();}}
+control.StartLoading();}}
 
 internal void RemoveDocument(Control ctrl){mainMenu.Visible=true;
 // A null control leaves the tabs as they are and only maximizes the window, after making the menu

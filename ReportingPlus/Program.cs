@@ -301,9 +301,9 @@ namespace ReportingPlus
                     int i = source.SourceConnection.IndexOf(separator);
                     if (i <= 0) continue;
                     string connectionString = source.SourceConnection.Substring(0, i);
-                    // 10 is the length of ";Security=". For "Data Source=x;Security=select 1", the
-                    // connection is "Data Source=x" and the query is "select 1".
-                    string securityQuery = source.SourceConnection.Substring(i + 10);
+                    // For "Data Source=x;Security=select 1", the connection is "Data Source=x" and
+                    // the query is "select 1".
+                    string securityQuery = source.SourceConnection.Substring(i + separator.Length);
                     // The suffix is removed from the source so the data query later runs on a
                     // plain connection string.
                     source.SourceConnection = connectionString;
@@ -318,7 +318,7 @@ namespace ReportingPlus
                     int i = source.SourceConnection.IndexOf(separator);
                     if (i <= 0) continue;
                     string connectionString = source.SourceConnection.Substring(0, i);
-                    string securityQuery = source.SourceConnection.Substring(i + 10);
+                    string securityQuery = source.SourceConnection.Substring(i + separator.Length);
                     source.SourceConnection = connectionString;
                     if (!security.ContainsKey(connectionString))
                         security.Add(connectionString, securityQuery);
@@ -433,8 +433,8 @@ namespace ReportingPlus
                 outputFile = outputFile.Substring(0, start) + macroValue + outputFile.Substring(end + 1);
             }
             // The extension decides the document type. Other extensions leave the type unchanged.
-            if (outputFile.EndsWith(".i3egl", StringComparison.OrdinalIgnoreCase) && inputDoc.DoumentType != 11 && inputDoc.DoumentType != 10)
-                inputDoc.DoumentType = 11;
+            if (outputFile.EndsWith(".i3egl", StringComparison.OrdinalIgnoreCase) && inputDoc.DoumentType != (int)ExternalFormatedDocument.DocumentType.Cube && inputDoc.DoumentType != (int)ExternalFormatedDocument.DocumentType.Report)
+                inputDoc.DoumentType = (int)ExternalFormatedDocument.DocumentType.Cube;
             if (outputFile.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase))
                 inputDoc.DoumentType = 4;
             if (outputFile.EndsWith(".xlsx", StringComparison.OrdinalIgnoreCase))
