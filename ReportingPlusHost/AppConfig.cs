@@ -57,7 +57,7 @@ namespace ReportingPlusHost
 		internal NumberFormatInfo DECIMAL_SEPARATOR;
 		internal string SelectionTextLocalization;
 		internal string VendorName = "ReportingPlusSmart";
-		internal string DatePersentationSettings;
+		internal string DatePresentationSettings;
 		internal bool HasWriteAccess;
 
 		internal AppConfig(string configFile, bool fullLoad)
@@ -163,7 +163,7 @@ namespace ReportingPlusHost
 							CheckVersion = xml.ReadString();
 							break;
 						case XML_DATE_SHOW:
-							DatePersentationSettings = xml.ReadString();
+							DatePresentationSettings = xml.ReadString();
 							break;
 						case XML_TEMPLATES:
 							Templates = xml.ReadString();
@@ -280,18 +280,18 @@ namespace ReportingPlusHost
 						if(multi != null)
 						{
 							if(!int.TryParse(multi, out parameter.InputMethod))
-								parameter.InputMethod = 0;
+								parameter.InputMethod = ParameterConfig.INPUT_SINGLE_ITEM;
 						}
 						else
 						{
-							parameter.InputMethod = string.IsNullOrEmpty(parameter.Source) ? -1 : 0;
+							parameter.InputMethod = string.IsNullOrEmpty(parameter.Source) ? ParameterConfig.INPUT_EDIT : ParameterConfig.INPUT_SINGLE_ITEM;
 						}
 
 						parameter.Value = parameter.InitialValue;
 
 						if(
-							parameter.DataType == 7	&&
-							parameter.InputMethod == -1	&&
+							parameter.DataType == (int)InForum.DataEngine.ColumnBase.ExternalTypeEnum.Numeric	&&
+							parameter.InputMethod == ParameterConfig.INPUT_EDIT	&&
 							double.TryParse(parameter.InitialValue, NumberStyles.Float, DECIMAL_SEPARATOR, out double dblValue))
 						{
 							parameter.Value = dblValue.ToString();

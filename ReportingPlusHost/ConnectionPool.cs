@@ -13,14 +13,14 @@ namespace ReportingPlusHost
 
 		internal List<ConnectionConfig> Pool = new List<ConnectionConfig>();
 
-		internal ConnectionPool(string connectionPool)
+		internal ConnectionPool(string connectionPoolPath)
 		{
-			if(File.Exists(connectionPool))
+			if(File.Exists(connectionPoolPath))
 			{
 				XmlTextReader xml = null;
 				try
 				{
-					xml = new XmlTextReader(new StreamReader(connectionPool, Encoding.UTF8));
+					xml = new XmlTextReader(new StreamReader(connectionPoolPath, Encoding.UTF8));
 
 					while(xml.Read())
 					{

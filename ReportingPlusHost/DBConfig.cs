@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Windows.Forms;
 using System.Xml;
 using DomData.Controls;
+using InForum.Document.Template.ExternalDataSpace;
 using InForum.Resources;
 
 namespace ReportingPlusHost
@@ -78,7 +79,7 @@ namespace ReportingPlusHost
 			{
 				switch(config.ConnectionType)
 				{
-					case 2:
+					case (int)ExternalSource.SourceType.Database:
 					{
 						index =
 							(config.Server.IndexOf("(SERVICE_NAME=", StringComparison.OrdinalIgnoreCase) > 0) ?
@@ -86,12 +87,12 @@ namespace ReportingPlusHost
 
 						break;
 					}
-					case 8:
+					case (int)ExternalSource.SourceType.SAP:
 					{
 						index = 3;
 						break;
 					}
-					case 3:
+					case (int)ExternalSource.SourceType.ODBC:
 					{
 						index = 4;
 						break;

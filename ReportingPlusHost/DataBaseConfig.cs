@@ -54,7 +54,7 @@ namespace ReportingPlusHost
 			cmbAuthentication.Items.Add(InForum.Resources.Text.GetLocal(asb, "WinAuthentication"));
 			cmbAuthentication.Items.Add(InForum.Resources.Text.GetLocal(asb, "DBAutentication"));
 			cmbAuthentication.SetBounds(100, 84, 220, 20);
-			cmbAuthentication.SelectedIndexChanged += chxDBAuthentic_CheckedChanged;
+			cmbAuthentication.SelectedIndexChanged += cmbAuthentication_SelectedIndexChanged;
 
 			grpUser = new GroupBox();
 			grpUser.Controls.Add(txtPassword);
@@ -242,7 +242,7 @@ namespace ReportingPlusHost
 			// Trusted_Connection token. ApplyToConfig stores null only for the first mode.
 			cmbAuthentication.SelectedIndex = config.User == null ? 0 : 1;
 			txtUser.Text = config.User;
-			chxDBAuthentic_CheckedChanged(null, null);
+			cmbAuthentication_SelectedIndexChanged(null, null);
 
 			strPref.Text = config.StringPrefix;
 			strSuff.Text = config.StringSufix;
@@ -292,7 +292,7 @@ namespace ReportingPlusHost
 			return str;
 		}
 
-		private void chxDBAuthentic_CheckedChanged(object sender, EventArgs e)
+		private void cmbAuthentication_SelectedIndexChanged(object sender, EventArgs e)
 		{
 			grpUser.Enabled = (cmbAuthentication.SelectedIndex > 0);
 		}
@@ -358,7 +358,7 @@ namespace ReportingPlusHost
 		TextBox txtPassword = new TextBox();
 		Label lblClient = new Label();
 		TextBox txtClient = new TextBox();
-		Label lblLabguage = new Label();
+		Label lblLanguage = new Label();
 		ComboBox cmbLanguage = new ComboBox();
 
 		Control grpOptions = new Control();
@@ -448,9 +448,9 @@ namespace ReportingPlusHost
 			lblClient.Text = InForum.Resources.Text.GetLocal(asb, "sapClient");
 			txtClient.SetBounds(110, 87, 200, 20);
 
-			lblLabguage.AutoSize = true;
-			lblLabguage.SetBounds(10, 121, 96, 13);
-			lblLabguage.Text = InForum.Resources.Text.GetLocal(asb, "sapLang");
+			lblLanguage.AutoSize = true;
+			lblLanguage.SetBounds(10, 121, 96, 13);
+			lblLanguage.Text = InForum.Resources.Text.GetLocal(asb, "sapLang");
 			cmbLanguage.FormattingEnabled = true;
 			cmbLanguage.Items.AddRange(new object[] {
 				"DE",
@@ -464,7 +464,7 @@ namespace ReportingPlusHost
 			grpAuthentication.Controls.Add(lblPassword);
 			grpAuthentication.Controls.Add(lblClient);
 			grpAuthentication.Controls.Add(txtClient);
-			grpAuthentication.Controls.Add(lblLabguage);
+			grpAuthentication.Controls.Add(lblLanguage);
 			grpAuthentication.Controls.Add(cmbLanguage);
 
 			//Options

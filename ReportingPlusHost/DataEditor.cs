@@ -107,10 +107,10 @@ namespace ReportingPlusHost
             this.Text = param.ToString();
         }
         internal bool IsCombo { get { return parameter.Dimension != null; } }
-        internal bool IsFile { get { return parameter.InputMethod == 2; } }
+        internal bool IsFile { get { return parameter.InputMethod == ParameterConfig.INPUT_FILE; } }
         internal string Description { get { return parameter.Description; } }
         internal ParameterConfig Parameter { get { return parameter; } }
-        internal bool IsNew { get { return (parameter.IsChanged & 2) != 0; } }
+        internal bool IsNew { get { return (parameter.IsChanged & ParameterFlag.NEW) != 0; } }
         internal void DropDown()
         {
             this.Focus();
@@ -147,7 +147,7 @@ namespace ReportingPlusHost
             {
                 // InputMethod 1 means values come only from the pick-list, so typed text is not
                 // checked.
-                if (parameter.InputMethod == 1) return;
+                if (parameter.InputMethod == ParameterConfig.INPUT_MULTI_ITEMS) return;
 
                 var accepted = parameter.TrySetValue(this.Text);
                 // Text shows black only when the pick-list accepts it exactly; a partial match or
@@ -189,7 +189,7 @@ namespace ReportingPlusHost
                 else this.Parent.Parent.SelectNextControl(this, true, true, true, true);
                 return true;
             }
-            else if (parameter.Dimension != null && parameter.InputMethod == 1)
+            else if (parameter.Dimension != null && parameter.InputMethod == ParameterConfig.INPUT_MULTI_ITEMS)
             {
                 // With a pick-list-only input Shift is removed from the key, so Shift+Tab moves
                 // back, other keys open the list, and no key edits the text.

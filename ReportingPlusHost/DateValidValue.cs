@@ -50,8 +50,8 @@ namespace ReportingPlusHost
 			
 			if (!string.IsNullOrEmpty(caption) && (caption [caption.Length - 1] != ':')) caption += ":";
 
-			// Bit 2 of IsChanged marks a changed value and switches the caption to blue.
-			canvas.DrawString (caption, Font, (parameter.IsChanged&2) == 0?Brushes.Black:Brushes.Blue, 0, 0);
+			// A new parameter has its caption in blue.
+			canvas.DrawString (caption, Font, (parameter.IsChanged&ParameterFlag.NEW) == 0?Brushes.Black:Brushes.Blue, 0, 0);
 
 		}
 

@@ -17,7 +17,7 @@ namespace ReportingPlusHost
 		protected override  void OnPaint (PaintEventArgs e)
 		{
 			e.Graphics.FillRectangle (Brushes.White, 0, 0, Width, Height);
-			e.Graphics.DrawString (this.FolderName, boldFont, Brushes.RoyalBlue, 13.0f, 0.0f);
+			e.Graphics.DrawString (this.FolderName, folderFont, Brushes.RoyalBlue, 13.0f, 0.0f);
 			e.Graphics.DrawRectangle (Pens.DimGray, 0, 3, 10, 10);
 			e.Graphics.DrawLine (Pens.Black, 2, 8, 8, 8);
 			// The vertical stroke turns the minus into a plus when collapsed.
@@ -33,7 +33,7 @@ namespace ReportingPlusHost
 			Parent.PerformLayout ();
 		}
 
-		static Font boldFont = new Font ("Segoe UI", 12, FontStyle.Regular, GraphicsUnit.Pixel);
+		static Font folderFont = new Font ("Segoe UI", 12, FontStyle.Regular, GraphicsUnit.Pixel);
 
 		internal bool IsExpanded;
 		internal string FolderName;

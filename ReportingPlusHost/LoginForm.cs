@@ -44,7 +44,7 @@ namespace ReportingPlusHost
             this.Controls.Add(lblSettings);
 
             // display app version
-            Label lblVersion = new Label() { Text = "ver." + Application.ProductVersion.ToString(), Cursor = Cursors.Hand, ForeColor = Color.RoyalBlue, TextAlign = ContentAlignment.TopRight };
+            Label lblVersion = new Label() { Text = "ver." + Application.ProductVersion, Cursor = Cursors.Hand, ForeColor = Color.RoyalBlue, TextAlign = ContentAlignment.TopRight };
             lblVersion.SetBounds(275, 262, 120, 20);
             this.Controls.Add(lblVersion);
 

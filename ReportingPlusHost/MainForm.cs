@@ -65,18 +65,18 @@ namespace ReportingPlusHost
                 // Looks for an existing folder item (image 0) with the same name among the direct
                 // children of root. The loop stops at the first child that is not a SolutionItem,
                 // so only a run of SolutionItem children is searched.
-                var folders = root.Child as SolutionItem;
-                for (; folders != null; folders = folders.NextNode as SolutionItem)
+                var folder = root.Child as SolutionItem;
+                for (; folder != null; folder = folder.NextNode as SolutionItem)
                 {
-                    if (folders.ImageIndex == 0 && folders.Text == subDir.Name)
+                    if (folder.ImageIndex == 0 && folder.Text == subDir.Name)
                         break;
                 }
-                if (folders == null)
+                if (folder == null)
                 {
-                    folders = new SolutionItem(subDir);
-                    root.Add(folders);
+                    folder = new SolutionItem(subDir);
+                    root.Add(folder);
                 }
-                ReadDocuments(folders, subDir);
+                ReadDocuments(folder, subDir);
             }
 
             // Every file is added here regardless of extension. The extension mapper passed in
@@ -93,9 +93,9 @@ namespace ReportingPlusHost
         {
             foreach (var subDir in solutionDir.GetDirectories())
             {
-                var folders = new SolutionItem(subDir);
-                root.Add(folders);
-                ReadSolutions(folders, subDir);
+                var folder = new SolutionItem(subDir);
+                root.Add(folder);
+                ReadSolutions(folder, subDir);
             }
 
             foreach (var file in solutionDir.GetFiles("*.i3egl"))
@@ -157,9 +157,9 @@ namespace ReportingPlusHost
             // The main reporting application is located through the assembly that holds its
             // MainForm type. That assembly's path becomes the executable started by RunTask and
             // ShowDocuments.
-            var directoryAssembly = Assembly.GetAssembly(typeof(ReportingPlus.MainForm));
-            if (directoryAssembly != null)
-                config.ReportingPlus = directoryAssembly.Location;
+            var reportingPlusAssembly = Assembly.GetAssembly(typeof(ReportingPlus.MainForm));
+            if (reportingPlusAssembly != null)
+                config.ReportingPlus = reportingPlusAssembly.Location;
 
             if (!string.IsNullOrEmpty(config.Language))
                 ResourceText.SetCurrentLanguage(ResourceText.ResolveLanguage(config.Language), false);
@@ -234,24 +234,24 @@ namespace ReportingPlusHost
             // document as it is. The PDF and Excel entries use the same numeric codes as the "04"
             // and "16" ribbon actions.
             var menuItem = new ToolStripMenuItem(ResourceText.GetLocal(appAssembly, "ExportToDoc")) { Tag = -1 };
-            menuItem.Click += new EventHandler(item_Click);
+            menuItem.Click += new EventHandler(documentMenuItem_Click);
             documentMenu.Items.Add(menuItem);
             documentMenu.Items.Add(new ToolStripSeparator());
             menuItem = new ToolStripMenuItem(ResourceText.GetLocal(appAssembly, "OpenAsReport")) { Tag = (int)ExternalFormatedDocument.DocumentType.Report };
-            menuItem.Click += new EventHandler(item_Click);
+            menuItem.Click += new EventHandler(documentMenuItem_Click);
             menuItem.Image = Graphic.GetLocalImage(appAssembly, "doc16.png");
             documentMenu.Items.Add(menuItem);
             menuItem = new ToolStripMenuItem(ResourceText.GetLocal(appAssembly, "OpenAsCube")) { Tag = (int)ExternalFormatedDocument.DocumentType.Cube };
-            menuItem.Click += new EventHandler(item_Click);
+            menuItem.Click += new EventHandler(documentMenuItem_Click);
             menuItem.Image = Graphic.GetLocalImage(appAssembly, "cube16.png");
             documentMenu.Items.Add(menuItem);
             menuItem = new ToolStripMenuItem(ResourceText.GetLocal(appAssembly, "OpenAsPDF")) { Tag = 4 };
-            menuItem.Click += new EventHandler(item_Click);
+            menuItem.Click += new EventHandler(documentMenuItem_Click);
             menuItem.Image = Graphic.GetLocalImage(appAssembly, "pdf16.png");
             documentMenu.Items.Add(menuItem);
 
             menuItem = new ToolStripMenuItem(ResourceText.GetLocal(appAssembly, "OpenAsExcel")) { Tag = 16 };
-            menuItem.Click += new EventHandler(item_Click);
+            menuItem.Click += new EventHandler(documentMenuItem_Click);
             menuItem.Image = Graphic.GetLocalImage(appAssembly, "xls16.png");
             documentMenu.Items.Add(menuItem);
 
@@ -322,8 +322,7 @@ namespace ReportingPlusHost
             }
             // Places the menu just below the drop-down button, shifted 4 pixels left so it lines
             // up with the ribbon group's edge.
-            var locationPoint = ribbonTask.PointToScreen(new Point(-4, ribbonTask.OpenDropDown.Bottom));
-            atrapaTasks.ShowAsMenu(locationPoint);
+            atrapaTasks.ShowAsMenu(ribbonTask.PointToScreen(new Point(-4, ribbonTask.OpenDropDown.Bottom)));
         }
 
         private void navigator_AfterSelectCurrent()
@@ -378,12 +377,12 @@ namespace ReportingPlusHost
                 proc.EnableRaisingEvents = true;
                 proc.StartInfo.FileName = config.ReportingPlus;
                 proc.StartInfo.Arguments = "/execute \"" + Environment.CurrentDirectory + "\\Scheduler\\" + Path.GetFileNameWithoutExtension(solution.Path) + "''" + taskName + ".i3skgl\" \"" + taskName + "\"";
-                proc.Exited += new EventHandler(proces_Exited);
+                proc.Exited += new EventHandler(process_Exited);
                 proc.Start();
             }
         }
 
-        private void proces_Exited(object sender, EventArgs e)
+        private void process_Exited(object sender, EventArgs e)
         {
             var procStartedFromButton = sender as Process;
             if (procStartedFromButton == null)
@@ -432,13 +431,13 @@ namespace ReportingPlusHost
                 var response = (HttpWebResponse)request.GetResponse();
                 Stream stream = response.GetResponseStream();
                 var dateBuff = new byte[40];
-                var readed = stream.Read(dateBuff, 0, dateBuff.Length);
+                var bytesRead = stream.Read(dateBuff, 0, dateBuff.Length);
                 stream.Close();
                 // The file must start with a date laid out as yyyy?MM?dd. The characters at
                 // positions 4 and 7 are skipped, and the digits are read as ASCII. For example,
                 // "2024-03-15" gives 15 March 2024. Bytes that are not digits either throw inside
                 // DateTime (the exception is caught) or give a wrong date.
-                if (readed >= 10)
+                if (bytesRead >= 10)
                 {
                     var remoteVersion = new DateTime((dateBuff[0] - '0') * 1000 + (dateBuff[1] - '0') * 100 + (dateBuff[2] - '0') * 10 + (dateBuff[3] - '0'), (dateBuff[5] - '0') * 10 + (dateBuff[6] - '0'), (dateBuff[8] - '0') * 10 + (dateBuff[9] - '0'));
                     // Allows two days between the published date and the build, so a build written
@@ -596,7 +595,7 @@ namespace ReportingPlusHost
             if (config == null || !config.HasWriteAccess)
                 return;
             parameterEditor.ApplyParameters(true);
-            ParamForm.EditParameterconfig(config);
+            ParamForm.EditParameterConfig(config);
             ReloadParameters();
             ApplyFilter(filterFromRibbon);
         }
@@ -927,7 +926,7 @@ namespace ReportingPlusHost
                 parameterEditor.ActivateParameters(list);
         }
 
-        private void item_Click(object sender, EventArgs e)
+        private void documentMenuItem_Click(object sender, EventArgs e)
         {
             var mnu = sender as ToolStripMenuItem;
             if (mnu == null)
@@ -977,15 +976,15 @@ namespace ReportingPlusHost
                 var localParams = new Dictionary<string, ParameterConfig>();
                 if (Directory.Exists(config.Solutions))
                     ReadConfigs(new DirectoryInfo(config.Solutions), localParams);
-                foreach (var solution in localParams)
+                foreach (var localParam in localParams)
                 {
-                    if (solutionParams.Contains(solution.Key))
+                    if (solutionParams.Contains(localParam.Key))
                     {
-                        var param = solution.Value;
+                        var param = localParam.Value;
                         param.SetConfig(config);
                         param.IsChanged = ParameterFlag.NEW;
                         config.Parameters.Add(param);
-                        solutionParams.Remove(solution.Key);
+                        solutionParams.Remove(localParam.Key);
                     }
                 }
 
@@ -1011,10 +1010,10 @@ namespace ReportingPlusHost
                         int foundLink = foldersIndex[folderIndex];
                         if (foundLink + 1 < cfgIndex)
                         {
-                            for (int workCfgLocatoin = 0; workCfgLocatoin < foldersIndex.Count; ++workCfgLocatoin )
+                            for (int workCfgLocation = 0; workCfgLocation < foldersIndex.Count; ++workCfgLocation )
                             {
-                                if (foldersIndex[workCfgLocatoin] >= foundLink)
-                                    ++foldersIndex[workCfgLocatoin];
+                                if (foldersIndex[workCfgLocation] >= foundLink)
+                                    ++foldersIndex[workCfgLocation];
                             }
                             config.Parameters.RemoveAt(cfgIndex);
                             config.Parameters.Insert(foundLink + 1, cfg);
@@ -1099,8 +1098,7 @@ namespace ReportingPlusHost
             // the UI. A setting of "0" turns it off.
             if (config.CheckVersion != "0")
             {
-                Thread tc = new Thread(CheckVersion);
-                tc.Start();
+                new Thread(CheckVersion).Start();
             }
         }
 

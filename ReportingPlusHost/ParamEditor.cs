@@ -71,7 +71,7 @@ namespace ReportingPlusHost
 			ctx.Items.Add(new ToolStripMenuItem(InForum.Resources.Text.GetLocal(asm, "ParamAdd"), Graphic.GetLocalImage(asm, "add.png"), AddBtn_Click, Keys.Insert));
 			ctx.Items.Add(new ToolStripMenuItem(InForum.Resources.Text.GetLocal(asm, "ParamAddFolder"), null, AddFolder_Click));
 			ctx.Items.Add(new ToolStripSeparator());
-			ctx.Items.Add(new ToolStripMenuItem(InForum.Resources.Text.GetLocal(asm, "ParamEdit"), Graphic.GetLocalImage(asm, "Edit.png"), editBtn_Click, Keys.LButton | Keys.MButton | Keys.Back | Keys.Control));
+			ctx.Items.Add(new ToolStripMenuItem(InForum.Resources.Text.GetLocal(asm, "ParamEdit"), Graphic.GetLocalImage(asm, "Edit.png"), editBtn_Click, Keys.Control | Keys.Enter));
 			ctx.Items.Add(new ToolStripMenuItem(InForum.Resources.Text.GetLocal(asm, "ParamDel"), Graphic.GetLocalImage(asm, "delete.png"), DelBtn_Click, Keys.Delete));
 			ctx.Opening += context_Opening;
 
@@ -94,12 +94,12 @@ namespace ReportingPlusHost
 			lstParams.SetBounds(-1, 85, 602, 375);
 			Controls.Add(lstParams);
 
-			Button btnOk = new Button();
-			btnOk.Text = InForum.Resources.Text.Get("Save");
-			btnOk.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
-			btnOk.Click += btnSave_Click;
-			btnOk.SetBounds(390, 475, 98, 30);
-			Controls.Add(btnOk);
+			Button btnSave = new Button();
+			btnSave.Text = InForum.Resources.Text.Get("Save");
+			btnSave.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
+			btnSave.Click += btnSave_Click;
+			btnSave.SetBounds(390, 475, 98, 30);
+			Controls.Add(btnSave);
 
 			Button btnClose = new Button();
 			btnClose.Text = InForum.Resources.Text.Get("Close");
@@ -115,7 +115,7 @@ namespace ReportingPlusHost
 		/// after a different one gets a second folder node. Null and empty Folder both put the
 		/// parameter at root level.
 		/// </summary>
-		internal static void EditParameterconfig(AppConfig config)
+		internal static void EditParameterConfig(AppConfig config)
 		{
 			ParamForm prm = new ParamForm(config);
 			prm.lstParams.Root = new TreeItem();
@@ -207,16 +207,16 @@ namespace ReportingPlusHost
 				config.Parameters.Clear();
 
 				TreeItem it = lstParams.Root;
-				var prev = nodeParameters;
+				var parentNode = nodeParameters;
 				while ((it = it.NextSibling) != null)
 				{
 					// Folder nodes are created with image index 1, while parameter items keep 0.
 					if (it.ImageIndex > 0)
 					{ // Folder
 						// Parameters that follow are nested in this Folder element until a
-						// root-level parameter resets prev.
-						prev = nodeParameters.AppendChild(nodeParameters.OwnerDocument.CreateElement("Folder"));
-						ChangeValue(prev, "Description", it.Text);
+						// root-level parameter resets parentNode.
+						parentNode = nodeParameters.AppendChild(nodeParameters.OwnerDocument.CreateElement("Folder"));
+						ChangeValue(parentNode, "Description", it.Text);
 						continue;
 					}
 
@@ -226,7 +226,7 @@ namespace ReportingPlusHost
 					if (it.Hidden || string.IsNullOrEmpty(pc.Name))
 						continue;
 
-					if (it.Parent == lstParams.Root) prev = nodeParameters;
+					if (it.Parent == lstParams.Root) parentNode = nodeParameters;
 					XmlNode n = nodeParameters.OwnerDocument.CreateElement("Parameter");
 					ChangeValue(n, "Name", pc.Name);
 					ChangeValue(n, "Description", pc.Description);
@@ -236,7 +236,7 @@ namespace ReportingPlusHost
 					ChangeValue(n, "MultiValue", pc.InputMethod.ToString());
 					if (! string.IsNullOrEmpty(pc.Source))
 						n.InnerText = pc.Source;
-					prev.AppendChild(n);
+					parentNode.AppendChild(n);
 
 					// An empty parent text (the root) is stored as null, matching how the loader
 					// treats null and empty the same.
@@ -419,9 +419,9 @@ namespace ReportingPlusHost
 			// NextSibling walks the whole tree, so parameters inside folders are inspected too.
 			for (TreeItem it = lstParams.Root.Child; it != null; it=it.NextSibling)
 			{
-				ParameterItem it1 = it as ParameterItem;
-				if (it1 != null)
-					mod |= it1.Parameter.IsChanged & (ParameterFlag.USER_MODIF | ParameterFlag.NEW);
+				ParameterItem paramItem = it as ParameterItem;
+				if (paramItem != null)
+					mod |= paramItem.Parameter.IsChanged & (ParameterFlag.USER_MODIF | ParameterFlag.NEW);
 			}
 
 			var res = DialogResult.No;

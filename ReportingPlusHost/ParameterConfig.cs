@@ -76,7 +76,7 @@ namespace ReportingPlusHost
                     // Date dimensions whose IDs are numeric store OLE dates offset by 2 days, for
                     // example 2000-01-01 (OA 36526) is matched as "36524". This must stay in step
                     // with the +2 in AcceptValue.
-                    if (DataType == 8 && dimension.LoadedRows > 1 && int.TryParse(ids[1], out dtInt) && DateTime.TryParse(toSearch, out dtObj))
+                    if (DataType == (int)ColumnBase.ExternalTypeEnum.Date && dimension.LoadedRows > 1 && int.TryParse(ids[1], out dtInt) && DateTime.TryParse(toSearch, out dtObj))
                     {
                         toSearch = (dtObj.ToOADate() - 2).ToString();
                     }
@@ -214,9 +214,9 @@ namespace ReportingPlusHost
                     {
                         txt = dimension.IDStr[i];
                         int iDT;
-                        if (DataType == 8 && int.TryParse(txt, out iDT))
+                        if (DataType == (int)ColumnBase.ExternalTypeEnum.Date && int.TryParse(txt, out iDT))
                         {
-                            txt = DateTime.FromOADate(iDT + (double)2).ToString("yyyy-MM-dd");
+                            txt = DateTime.FromOADate(iDT + 2.0).ToString("yyyy-MM-dd");
                         }
                     }
                     else
@@ -228,7 +228,7 @@ namespace ReportingPlusHost
                 {
                     switch (DataType)
                     {
-                        case 7:
+                        case (int)ColumnBase.ExternalTypeEnum.Numeric:
                             double dbl;
                             if (double.TryParse(Value, out dbl))
                             {
@@ -236,7 +236,7 @@ namespace ReportingPlusHost
                                 txt = dbl.ToString(appConfig.DECIMAL_SEPARATOR);
                             }
                             break;
-                        case 8:
+                        case (int)ColumnBase.ExternalTypeEnum.Date:
                             // A leading '=' marks a date expression that is passed through without
                             // parsing.
                             if (!string.IsNullOrEmpty(Value) && Value[0] == '=')
@@ -272,13 +272,13 @@ namespace ReportingPlusHost
                     {
                         switch (this.DataType)
                         {
-                            case 0:
+                            case (int)ColumnBase.ExternalTypeEnum.String:
                                 txt = appConfig.Connection.StringPrefix + txt + appConfig.Connection.StringSufix;
                                 break;
-                            case 7:
+                            case (int)ColumnBase.ExternalTypeEnum.Numeric:
                                 txt = appConfig.Connection.NumberPrefix + txt + appConfig.Connection.NumberSufix;
                                 break;
-                            case 8:
+                            case (int)ColumnBase.ExternalTypeEnum.Date:
                                 txt = appConfig.Connection.DatePrefix + txt + appConfig.Connection.DateSufix;
                                 break;
                         }
@@ -444,7 +444,7 @@ namespace ReportingPlusHost
         {
             get
             {
-                return appConfig != null ? appConfig.DatePersentationSettings : null;
+                return appConfig != null ? appConfig.DatePresentationSettings : null;
             }
         }
 

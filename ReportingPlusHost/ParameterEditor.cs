@@ -292,7 +292,7 @@ namespace ReportingPlusHost
                 this.Controls.Remove(ctrlValue);
                 ctrlValue.Dispose();
             }
-            ctrlValue = t == typeof(DateValidValue) ? (Control)new DateValidValue(parameter) : (Control)new DataEditor(parameter);
+            ctrlValue = t == typeof(DateValidValue) ? (Control)new DateValidValue(parameter) : new DataEditor(parameter);
             ctrlValue.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
             ctrlValue.SetBounds(17, 380, txtSource.Width, 39);
             ctrlValue.TabIndex = 11;
@@ -381,7 +381,7 @@ namespace ReportingPlusHost
             {
                 // Stored defaults and pick-lists are read only for connection type 5 or when a
                 // secure connection string is set.
-                if (config.Connection.ConnectionType == 5 || !string.IsNullOrEmpty(config.Connection.SecureConnectionString))
+                if (config.Connection.ConnectionType == (int)ExternalSource.SourceType.Text || !string.IsNullOrEmpty(config.Connection.SecureConnectionString))
                 {
                     ReadParameterData();
                 }
@@ -399,7 +399,7 @@ namespace ReportingPlusHost
             {
                 if (param.Hidden != "1")
                 {
-                    Control ctrl = param.DataType == (int)InForum.DataEngine.ColumnBase.ExternalTypeEnum.Date && param.Dimension == null ? (Control)new DateValidValue(param) : (Control)new DataEditor(param);
+                    Control ctrl = param.DataType == (int)InForum.DataEngine.ColumnBase.ExternalTypeEnum.Date && param.Dimension == null ? (Control)new DateValidValue(param) : new DataEditor(param);
                     ctrl.CreateControl();
                     ctrl.Visible = false;
                     // A header is added only where Folder changes between consecutive parameters,
@@ -421,8 +421,8 @@ namespace ReportingPlusHost
                     // Hidden parameters get no control, so their value is accepted here directly.
                     param.AcceptValue();
                 }
-                // Bit 2 of IsChanged marks a new parameter; these are counted for the caller.
-                if ((param.IsChanged & 2) > 0) NewParameters++;
+                // New parameters are counted for the caller.
+                if ((param.IsChanged & ParameterFlag.NEW) > 0) NewParameters++;
             }
             ResumeLayout();
         }
@@ -533,7 +533,7 @@ namespace ReportingPlusHost
         {
             int height = 0;
             int folderControls = 0;
-            FolderControl foldeControl = null;
+            FolderControl folderControl = null;
             foreach (Control c in Controls)
             {
                 var pr = c as IParameterApply;
@@ -542,16 +542,16 @@ namespace ReportingPlusHost
                     if (pr.IsActive)
                     {
                         // A parameter without a folder ends the current folder run.
-                        if (pr.Parameter.Folder == null) foldeControl = null;
-                        if (foldeControl != null)
+                        if (pr.Parameter.Folder == null) folderControl = null;
+                        if (folderControl != null)
                         {
                             // A header is shown only if at least one active parameter follows it.
                             if (folderControls++ == 0)
                             {
                                 height += 32;
-                                foldeControl.Visible = true;
+                                folderControl.Visible = true;
                             }
-                            if (foldeControl.IsExpanded)
+                            if (folderControl.IsExpanded)
                             {
                                 height += 56;
                                 c.Visible = true;
@@ -573,7 +573,7 @@ namespace ReportingPlusHost
                 {
                     // Any control that is not a parameter starts a new folder run; for lblInfo the
                     // cast gives null.
-                    foldeControl = c as FolderControl;
+                    folderControl = c as FolderControl;
                     folderControls = 0;
                 }
             }
@@ -653,18 +653,18 @@ namespace ReportingPlusHost
                 {
                     // Bits 16, 32 and 64 hold the result of the last apply and are cleared before
                     // it is recomputed.
-                    p.Parameter.IsChanged &= ~(16 | 32 | 64);
+                    p.Parameter.IsChanged &= ~(ParameterFlag.INCORRECT | ParameterFlag.NO_VALUE | ParameterFlag.INIT_MODIF);
                     if (toAll || p.IsActive)
                     {
                         // Bit 16 marks a rejected value, bit 32 one that is also empty, and bit 64
                         // a UI value that differs from the initial one.
                         if (!p.ApplyParameter())
                         {
-                            if (string.IsNullOrEmpty(p.Parameter.Value)) p.Parameter.IsChanged |= 32;
-                            p.Parameter.IsChanged |= 16;
+                            if (string.IsNullOrEmpty(p.Parameter.Value)) p.Parameter.IsChanged |= ParameterFlag.NO_VALUE;
+                            p.Parameter.IsChanged |= ParameterFlag.INCORRECT;
                             valid = false;
                         }
-                        if (p.Parameter.UIValue != p.Parameter.InitialValue) p.Parameter.IsChanged |= 64;
+                        if (p.Parameter.UIValue != p.Parameter.InitialValue) p.Parameter.IsChanged |= ParameterFlag.INIT_MODIF;
                     }
                 }
             }

@@ -77,7 +77,7 @@ namespace ReportingPlusHost
 			RadioDeselectedBitmap = CreateRadio (CheckBoxState.UncheckedNormal);
 
 			MaskLeftSide = CreateMaskLeftSide ();
-			MaskRightSize = CreateMaskRightSide ();
+			MaskRightSide = CreateMaskRightSide ();
 		}
 
 		static Bitmap SelectedBitmap;
@@ -86,7 +86,7 @@ namespace ReportingPlusHost
 		static Bitmap RadioDeselectedBitmap;
 
 		static Bitmap MaskLeftSide;
-		static Bitmap MaskRightSize;
+		static Bitmap MaskRightSide;
 		static Bitmap RadioChecked;
 		static Bitmap RadioUnChecked;
 
@@ -208,7 +208,7 @@ namespace ReportingPlusHost
 			vScroll.Scroll += eventVScroll;
 
 			Init (0, 0, width, relatedControl.Parameter);
-			txtEdit.SetBounds (24, 3, Width - BITMAP_SIZE - MaskRightSize.Width - 7, rowSize - 3);
+			txtEdit.SetBounds (24, 3, Width - BITMAP_SIZE - MaskRightSide.Width - 7, rowSize - 3);
 			vScroll.SetBounds (Width - vScroll.Width - 1, 0, 0, Height - 2 - rowSize, BoundsSpecified.X | BoundsSpecified.Height);
 			ResumeLayout ();
 		}
@@ -243,9 +243,9 @@ namespace ReportingPlusHost
 		{
 			canvas.DrawImage (MaskLeftSide, 1, 1);
 			int maskWidth = 1;
-			if (relatedControl.Parameter.InputMethod == 1) {
-				maskWidth = MaskRightSize.Width;
-				canvas.DrawImage (MaskRightSize, Width - maskWidth, 1);
+			if (relatedControl.Parameter.InputMethod == ParameterConfig.INPUT_MULTI_ITEMS) {
+				maskWidth = MaskRightSide.Width;
+				canvas.DrawImage (MaskRightSide, Width - maskWidth, 1);
 			} else {
 				canvas.DrawLine (System.Drawing.Pens.Gray, Width - 1, 0, Width - 1, rowSize);
 			}
@@ -258,7 +258,7 @@ namespace ReportingPlusHost
 		{
 			DimensionSpace dim = relatedControl.Parameter.Dimension;
 
-			bool isMultiSelection = relatedControl.Parameter.InputMethod == 1;
+			bool isMultiSelection = relatedControl.Parameter.InputMethod == ParameterConfig.INPUT_MULTI_ITEMS;
 
 			if (dim != null) {
 				Graphics canvas = e.Graphics;
@@ -292,8 +292,8 @@ namespace ReportingPlusHost
 		{
 			// Row 0 of the dimension is never listed; indexes 1 to LoadedRows-1 are the selectable
 			// rows, so with 20 loaded rows there are 19 to show.
-			visibledRows = parameter.Dimension.LoadedRows - 1;
-			selectedIndex = visibledRows;
+			visibleRows = parameter.Dimension.LoadedRows - 1;
+			selectedIndex = visibleRows;
 			// Starts the selection at the last enabled row searching backwards; if none is found
 			// it stays at 0, meaning no selection.
 			while (selectedIndex > 0) {
@@ -301,18 +301,18 @@ namespace ReportingPlusHost
 				selectedIndex--;
 			}
 
-			vScroll.Maximum = visibledRows;
+			vScroll.Maximum = visibleRows;
 
 			//  calculate a visibleRow size
 
-			if (visibledRows > 12) visibledRows = 12;
+			if (visibleRows > 12) visibleRows = 12;
 
-			vScroll.LargeChange = visibledRows;
+			vScroll.LargeChange = visibleRows;
 
 			vScrollValue = 1;
 
 			CorrectToVisible ();
-			SetBounds (x, y, width, (visibledRows + 1) * rowSize + 1);
+			SetBounds (x, y, width, (visibleRows + 1) * rowSize + 1);
 		}
 
 		protected override bool ProcessCmdKey (ref Message msg, Keys keyData)
@@ -325,7 +325,7 @@ namespace ReportingPlusHost
 					// toggling the row.
 					if (lastOperationInEditor) return false;
 
-					if (relatedControl.Parameter.InputMethod == 1) {
+					if (relatedControl.Parameter.InputMethod == ParameterConfig.INPUT_MULTI_ITEMS) {
 						relatedControl.Parameter.Dimension.SetDisableState (selectedIndex, relatedControl.Parameter.Dimension.GetDisableState (selectedIndex) ^ 1); 
 						Refresh ();
 					} else {
@@ -333,7 +333,7 @@ namespace ReportingPlusHost
 					}
 					break;
 				case Keys.Control | Keys.Enter:
-					if (relatedControl.Parameter.InputMethod == 1) ApplyMask (1);
+					if (relatedControl.Parameter.InputMethod == ParameterConfig.INPUT_MULTI_ITEMS) ApplyMask (1);
 					break;
 				case Keys.Enter:
 					ApplyMask (0);
@@ -366,25 +366,25 @@ namespace ReportingPlusHost
 				case Keys.Down:
 					if (!CorrectToVisible () && (selectedIndex < vScroll.Maximum)) {
 						SetSelection (selectedIndex + 1);
-						if (selectedIndex >= vScrollValue + visibledRows) vScrollValue = selectedIndex - visibledRows + 1;
+						if (selectedIndex >= vScrollValue + visibleRows) vScrollValue = selectedIndex - visibleRows + 1;
 						vScroll.Value = vScrollValue;
 						Refresh ();
 					}
 					break;
 				case Keys.Prior:
 					if ((selectedIndex != 0) || (vScrollValue != 0)) {
-						SetSelection (selectedIndex - (visibledRows - 1));
+						SetSelection (selectedIndex - (visibleRows - 1));
 						if (selectedIndex < vScrollValue) vScrollValue = selectedIndex;
-						else if (selectedIndex >= vScrollValue + visibledRows) vScrollValue = selectedIndex;
+						else if (selectedIndex >= vScrollValue + visibleRows) vScrollValue = selectedIndex;
 						vScroll.Value = vScrollValue;
 						Refresh ();
 					}
 					break;
 				case Keys.Next:
 					if (selectedIndex < vScroll.Maximum) {
-						SetSelection (selectedIndex + (visibledRows - 1));
+						SetSelection (selectedIndex + (visibleRows - 1));
 						if (selectedIndex < vScrollValue) vScrollValue = selectedIndex;
-						else if (selectedIndex >= vScrollValue + visibledRows) vScrollValue = selectedIndex - visibledRows + 1;
+						else if (selectedIndex >= vScrollValue + visibleRows) vScrollValue = selectedIndex - visibleRows + 1;
 						vScroll.Value = vScrollValue;
 						Refresh ();
 					}
@@ -409,7 +409,7 @@ namespace ReportingPlusHost
 			// and last full page.
 			vScrollValue -= e.Delta / 20;
 			if (vScrollValue <= 0) vScrollValue = 1;
-			if (vScrollValue + vScroll.LargeChange > vScroll.Maximum) vScrollValue = vScroll.Maximum - visibledRows + 1;
+			if (vScrollValue + vScroll.LargeChange > vScroll.Maximum) vScrollValue = vScroll.Maximum - visibleRows + 1;
 			if (vScroll.Value != vScrollValue) {
 				vScroll.Value = vScrollValue;
 				Refresh ();
@@ -421,7 +421,7 @@ namespace ReportingPlusHost
 			DimensionSpace dim = relatedControl.Parameter.Dimension;
 			if (dim == null) return;
 
-			bool isMonoSelection = relatedControl.Parameter.InputMethod != 1;
+			bool isMonoSelection = relatedControl.Parameter.InputMethod != ParameterConfig.INPUT_MULTI_ITEMS;
 
 			string []wordArray = dim.Caption;
 			string mask = txtEdit.Text;
@@ -469,12 +469,12 @@ namespace ReportingPlusHost
 		{
 			// Selection 0 means nothing chosen, so there is nothing to bring into view.
 			if (selectedIndex > 0) {
-				if ((selectedIndex < vScrollValue) || (selectedIndex >= vScrollValue + visibledRows)) {
+				if ((selectedIndex < vScrollValue) || (selectedIndex >= vScrollValue + visibleRows)) {
 					// Centres the selection in the visible rows, then clamps to the last page and
 					// to row 1; returns true when it scrolled so the arrow key press is used only
 					// to reveal the selection.
-					vScrollValue = selectedIndex - (visibledRows >> 1);
-					if (vScrollValue + visibledRows > vScroll.Maximum) vScrollValue = vScroll.Maximum - visibledRows + 1;
+					vScrollValue = selectedIndex - (visibleRows >> 1);
+					if (vScrollValue + visibleRows > vScroll.Maximum) vScrollValue = vScroll.Maximum - visibleRows + 1;
 					if (vScrollValue <= 0) vScrollValue = 1;
 					vScroll.Value = vScrollValue;
 					Refresh ();
@@ -492,7 +492,7 @@ namespace ReportingPlusHost
 			DimensionSpace d = relatedControl.Parameter.Dimension;
 			if (position >= d.LoadedRows) position = d.LoadedRows - 1;
 
-			if (relatedControl.Parameter.InputMethod == 1) {
+			if (relatedControl.Parameter.InputMethod == ParameterConfig.INPUT_MULTI_ITEMS) {
 				selectedIndex = position;
 				return;
 			}
@@ -511,15 +511,15 @@ namespace ReportingPlusHost
 			// drawn in multi-choice only, the left half selects matches and the right half clears them.
 			int index = e.Y / rowSize - 1;
 			if (index < 0) {
-				int xDelta = e.X - (Width - MaskRightSize.Width);
-				if (xDelta >= 0 && relatedControl.Parameter.InputMethod == 1) {
+				int xDelta = e.X - (Width - MaskRightSide.Width);
+				if (xDelta >= 0 && relatedControl.Parameter.InputMethod == ParameterConfig.INPUT_MULTI_ITEMS) {
 					ApplyMask (xDelta < BITMAP_SIZE? 0 : 1);
 					Refresh ();
 				}
 			} else {
 				SetSelection (index + vScrollValue);
 
-				if (relatedControl.Parameter.InputMethod == 1) {
+				if (relatedControl.Parameter.InputMethod == ParameterConfig.INPUT_MULTI_ITEMS) {
 					// In multi-choice only a click on the check column toggles the row; elsewhere
 					// it just moves the cursor.
 					if (e.X < BITMAP_SIZE) relatedControl.Parameter.Dimension.SetDisableState (selectedIndex, relatedControl.Parameter.Dimension.GetDisableState (selectedIndex) ^ 1);
@@ -531,7 +531,7 @@ namespace ReportingPlusHost
 		}
 
 		private int rowSize = 21;
-		private int visibledRows = 12;
+		private int visibleRows = 12;
 		private SpecialEdit relatedControl;
 		private PromptTextBox txtEdit;
 		private VScrollBar vScroll;

@@ -80,7 +80,7 @@ namespace ReportingPlusHost
             this.cmbAuthentication.SetBounds(100, 81, 220, 20);
             // The group enable state follows the combo, so the handler must be attached before
             // SetToControls sets SelectedIndex.
-            this.cmbAuthentication.SelectedIndexChanged += new EventHandler(this.chxDBAuthentic_CheckedChanged);
+            this.cmbAuthentication.SelectedIndexChanged += new EventHandler(this.cmbAuthentication_SelectedIndexChanged);
             this.Controls.Add(lblLogin);
             this.Controls.Add(this.cmbAuthentication);
 
@@ -219,7 +219,7 @@ namespace ReportingPlusHost
             return connect;
         }
 
-        private void chxDBAuthentic_CheckedChanged(object sender, EventArgs e)
+        private void cmbAuthentication_SelectedIndexChanged(object sender, EventArgs e)
         {
             // Index 0 is integrated authentication, so user and password are editable only for
             // database login.
@@ -249,8 +249,7 @@ namespace ReportingPlusHost
             if (config == null) return;
 
             // Both server types are saved as connection type 2.
-            int connType = 2;
-            config.ConnectionType = connType;
+            config.ConnectionType = (int)ExternalSource.SourceType.Database;
 
             // The user stays null for integrated login; SetToControls relies on that null to
             // restore index 0.

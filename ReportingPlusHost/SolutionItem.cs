@@ -143,10 +143,10 @@ namespace ReportingPlusHost
             // data, and its parameters are skipped.
             ContainsData = document.IndexOf("<Source ", limit) < 0;
             // Get the icon to be placed with the item
-            string imageIndex = GetValue(document, "DocumentType=", limit);
+            string documentType = GetValue(document, "DocumentType=", limit);
             // Maps the stored DocumentType code onto the local image index. Other codes are shown
             // as reports.
-            if (imageIndex != null && int.TryParse(imageIndex, out this.ImageIndex))
+            if (documentType != null && int.TryParse(documentType, out this.ImageIndex))
             {
                 switch (this.ImageIndex)
                 {

@@ -10,12 +10,12 @@ namespace ReportingPlusHost.Controls
     /// </summary>
     class ExCombo : ComboBox
     {
-        Font validFont;
+        Font boldFont;
         ImageList imageCollection;
         public ExCombo(ImageList imageCollection) : base()
         {
             this.imageCollection = imageCollection;
-            validFont = new Font("Segoe UI", 10F, FontStyle.Bold);
+            boldFont = new Font("Segoe UI", 10F, FontStyle.Bold);
             Font = new Font("Segoe UI", 8F);
             DropDownStyle = ComboBoxStyle.DropDownList;
             DrawMode = DrawMode.OwnerDrawFixed;
@@ -26,7 +26,7 @@ namespace ReportingPlusHost.Controls
         protected override void Dispose(bool disposing)
         {
             if (disposing)
-                validFont.Dispose();
+                boldFont.Dispose();
             base.Dispose(disposing);
         }
         protected override void OnDrawItem(DrawItemEventArgs e)
@@ -40,7 +40,7 @@ namespace ReportingPlusHost.Controls
             if (task != null)
             {
                 grf.DrawImage(imageCollection.Images[task.ImageIndex], e.Bounds.X + 2,  e.Bounds.Y + 2, 32, 32);
-                grf.DrawString(task.ToString(), validFont, Brushes.Black, e.Bounds.X + 34, e.Bounds.Y + 3);
+                grf.DrawString(task.ToString(), boldFont, Brushes.Black, e.Bounds.X + 34, e.Bounds.Y + 3);
                 grf.DrawString(task.Description, Font, Brushes.DimGray, e.Bounds.X + 34, e.Bounds.Y + 19);
             }
         }
@@ -56,7 +56,7 @@ namespace ReportingPlusHost.Controls
                 ExComboItem item = Items[i] as ExComboItem;
                 if (item != null)
                 { 
-                    int n = TextRenderer.MeasureText(item.TaskName, validFont).Width;
+                    int n = TextRenderer.MeasureText(item.TaskName, boldFont).Width;
                     if (n > width) width = n;
                     n = TextRenderer.MeasureText(item.Description, Font).Width;
                     if (n > width) width = n;
@@ -82,11 +82,11 @@ namespace ReportingPlusHost.Controls
         {
             TaskName = taskName;
             ImageIndex = 0;
-            XmlDocument c = new XmlDocument();
-            c.XmlResolver = null;
-            c.Load(Environment.CurrentDirectory + "\\Scheduler\\" + mainDocument + @"''" + taskName + ".i3skgl");
-            Description = c.ChildNodes[0].Attributes["folder"].Value;
-            string typ = c.ChildNodes[0].Attributes["type"].Value;
+            XmlDocument doc = new XmlDocument();
+            doc.XmlResolver = null;
+            doc.Load(Environment.CurrentDirectory + "\\Scheduler\\" + mainDocument + @"''" + taskName + ".i3skgl");
+            Description = doc.ChildNodes[0].Attributes["folder"].Value;
+            string typ = doc.ChildNodes[0].Attributes["type"].Value;
             // Type "0" uses image 5, "1" image 4 and any other value image 6; the ImageList must
             // hold at least seven images.
             ImageIndex = typ == "0" ? 5 : typ == "1" ? 4 : 6;

@@ -41,11 +41,11 @@ namespace ReportingPlusHost.Ribbon
             Controls.Add(searchBack);
 
             ribbonMain = new RibbonMain(InForum.Resources.Text.GetLocal(asm, "grpGeneruj"), 0);
-            ribbonMain.RibbonButtonClick += new EventMessageDelegate(RibbonSettings_RibbonButtonClick);
+            ribbonMain.RibbonButtonClick += new EventMessageDelegate(RibbonGroup_RibbonButtonClick);
             Controls.Add(ribbonMain);
 
             ribbonSettings = new RibbonSettings(InForum.Resources.Text.GetLocal(asm, "grpUstawienia"), 1);
-            ribbonSettings.RibbonButtonClick += new EventMessageDelegate(RibbonSettings_RibbonButtonClick);
+            ribbonSettings.RibbonButtonClick += new EventMessageDelegate(RibbonGroup_RibbonButtonClick);
             Controls.Add(ribbonSettings);
         }
 
@@ -83,7 +83,7 @@ namespace ReportingPlusHost.Ribbon
             }
         }
 
-        void RibbonSettings_RibbonButtonClick(object sender, string text)
+        void RibbonGroup_RibbonButtonClick(object sender, string text)
         {
             if (ActionClick != null)
                 ActionClick(this, text);
@@ -95,11 +95,11 @@ namespace ReportingPlusHost.Ribbon
         internal int SelectedTabIndex { get => selectedTabIndex; set { selectedTabIndex = value; OnLayout(null); } }
 
         /// <summary>
-        /// accesFlag is a bit mask; see RibbonSettings.Settings.
+        /// accessFlag is a bit mask; see RibbonSettings.Settings.
         /// </summary>
-        internal void Settings(int accesFlag)
+        internal void Settings(int accessFlag)
         {
-            ribbonSettings.Settings(accesFlag);
+            ribbonSettings.Settings(accessFlag);
         }
         protected override void OnPaint(PaintEventArgs e)
         {

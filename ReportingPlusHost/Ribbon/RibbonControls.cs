@@ -117,11 +117,11 @@ namespace ReportingPlusHost.Ribbon
         /// Bit 1 enables database, bit 2 parameters and bit 4 mail settings; a value of 0 disables
         /// all three.
         /// </summary>
-        internal void Settings(int accesFlag)
+        internal void Settings(int accessFlag)
         {
-            dbSettings.Enabled = (accesFlag & 1) > 0;
-            paramSettings.Enabled = (accesFlag & 2) > 0;
-            mailSettings.Enabled = (accesFlag & 4) > 0;
+            dbSettings.Enabled = (accessFlag & 1) > 0;
+            paramSettings.Enabled = (accessFlag & 2) > 0;
+            mailSettings.Enabled = (accessFlag & 4) > 0;
         }
     }
     /// <summary>
