@@ -24,21 +24,21 @@ namespace ReportingPlusHost
 
 			lblDontGet = new Label () { Text = InForum.Resources.Text.GetLocal (asm, "versionNBtn"), BackColor = System.Drawing.SystemColors.Control ,BorderStyle = BorderStyle.FixedSingle, TextAlign = System.Drawing.ContentAlignment.MiddleCenter};
 			lblDontGet.SetBounds (-1, 66, 181, BUTTON_HEIGHT);
-			lblDontGet.Click += get_DontClick;
+			lblDontGet.Click += lblDontGet_Click;
 			this.Controls.Add (lblDontGet);
 
 			lblGet = new Label () { Text = InForum.Resources.Text.GetLocal (asm, "versionBtn"), Cursor = Cursors.Hand, BackColor = Color.LightSkyBlue, BorderStyle = System.Windows.Forms.BorderStyle.FixedSingle, TextAlign = System.Drawing.ContentAlignment.MiddleCenter };
 			lblGet.SetBounds (179, 66, 181, BUTTON_HEIGHT);
-			lblGet.Click += get_Click;
+			lblGet.Click += lblGet_Click;
 			this.Controls.Add (lblGet);
 		}
 
 		protected override void Dispose (bool disposing)
 		{
  			 if (disposing) {
-							lblGet.Click -= get_Click;
+							lblGet.Click -= lblGet_Click;
 				lblGet = null;
-				lblDontGet.Click -= get_DontClick;
+				lblDontGet.Click -= lblDontGet_Click;
 				lblDontGet = null;
 			}
 
@@ -62,7 +62,7 @@ namespace ReportingPlusHost
 			}
 		}
 
-		private void get_Click (object sender,EventArgs e)
+		private void lblGet_Click (object sender,EventArgs e)
 		{
 			IsAlive = false;
 			// Hides the notice before opening the version page, relaying out the parent so the
@@ -72,7 +72,7 @@ namespace ReportingPlusHost
 			Process.Start (versionPage);
 		}
 
-		private void get_DontClick (object sender, EventArgs e)
+		private void lblDontGet_Click (object sender, EventArgs e)
 		{
 			IsAlive = false;
 			this.Parent.PerformLayout ();

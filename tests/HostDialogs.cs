@@ -224,7 +224,7 @@ namespace ReportingPlus.Tests
                 Host.Call(form, "ShowVersionInfo");
                 var notice = Host.Get<Control>(form, "rpVersionChecker");
                 Assert.Contains(notice, form.Controls.Cast<Control>());
-                Host.Call(notice, "get_DontClick", null, EventArgs.Empty);
+                Host.Call(notice, "lblDontGet_Click", null, EventArgs.Empty);
                 Assert.Null(Host.Get<Control>(form, "rpVersionChecker"));
                 Assert.DoesNotContain(notice, form.Controls.Cast<Control>());
             }
