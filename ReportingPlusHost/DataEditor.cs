@@ -23,7 +23,7 @@ namespace ReportingPlusHost
             SetStyle(ControlStyles.UserPaint | ControlStyles.Opaque | ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint, true);
 
             this.Controls.Add(editor = new SpecialEdit(param));
-            // New parameters, bit 2 of IsChanged, are shown in red.
+            // New parameters are shown in red.
             if (editor.IsNew) editor.ForeColor = Color.Red;
         }
         private void DrawCombo(Graphics canvas, int xPosition)
